@@ -63,7 +63,7 @@ namespace WispShovel.Valheim
             // A missed target also clears the sample so the next valid target is sampled at once
             // instead of reusing stale offsets.
             if (!TryGetTarget(out var center, out var area)) { line.enabled = false; sampled = false; return; }
-            var forward = new Vector3(area.ForwardX, 0f, area.ForwardZ);
+            var forward = new Vector3((float)area.ForwardX, 0f, (float)area.ForwardZ);
             // Perpendicular to forward in the ground plane: forward (0,0,1) gives right (1,0,0).
             var right = new Vector3(forward.z, 0f, -forward.x);
             // Height sampling and the action check run at most every 0.1 s of unscaled time;
@@ -78,15 +78,15 @@ namespace WispShovel.Valheim
                     if (area.Shape == AreaShape.Circle)
                     {
                         float angle = i * Mathf.PI * 2f / points.Length;
-                        localX = Mathf.Cos(angle) * area.Radius;
-                        localZ = Mathf.Sin(angle) * area.Radius;
+                        localX = Mathf.Cos(angle) * (float)area.Radius;
+                        localZ = Mathf.Sin(angle) * (float)area.Radius;
                     }
                     else
                     {
                         // Edge 0 runs along -Z from -X to +X, then +X, +Z and -X in turn; t steps
                         // 0, 1/16 … 15/16 so corners are not duplicated.
                         var edge = i / 16; var t = i % 16 / 16f;
-                        float halfW = area.Width / 2f, halfL = area.Length / 2f;
+                        float halfW = (float)area.Width / 2f, halfL = (float)area.Length / 2f;
                         localX = edge == 0 ? Mathf.Lerp(-halfW, halfW, t) : edge == 1 ? halfW : edge == 2 ? Mathf.Lerp(halfW, -halfW, t) : -halfW;
                         localZ = edge == 0 ? -halfL : edge == 1 ? Mathf.Lerp(-halfL, halfL, t) : edge == 2 ? halfL : Mathf.Lerp(halfL, -halfL, t);
                     }

@@ -113,7 +113,7 @@ namespace WispShovel.Valheim
             if (!Enum.IsDefined(typeof(ToolMode), mode)) throw new ArgumentOutOfRangeException("mode");
             // A rectangle's extent is half its diagonal, e.g. 6×8 gives 5, so the bounding circle
             // covers every corner.
-            float extent = area.Shape == AreaShape.Circle ? area.Radius : (float)Math.Sqrt(area.Width * area.Width + area.Length * area.Length) / 2f;
+            float extent = area.Shape == AreaShape.Circle ? (float)area.Radius : (float)Math.Sqrt(area.Width * area.Width + area.Length * area.Length) / 2f;
             if (float.IsNaN(extent) || float.IsInfinity(extent) || extent <= 0f || extent > 32f) return false;
             if (!TerrainProtection.OutsideNoBuildLocations(center, extent)) return false;
             if (!serverAuthorized && !PrivateArea.CheckAccess(center, extent, false, true)) return false;
@@ -228,8 +228,8 @@ namespace WispShovel.Valheim
                         if (mode == ToolMode.Level) LevelTerrain.Invoke(chunk.Compiler, new object[] { center, extent + chunk.Map.m_scale, true });
                         else
                         {
-                            // Lower always uses a fixed -0.5; magnitude applies only to raise.
-                            float delta = mode == ToolMode.Lower ? -0.5f : magnitude;
+                            // Dig always uses a fixed -0.5; magnitude applies only to raise.
+                            float delta = mode == ToolMode.Dig ? -0.5f : magnitude;
                             RaiseTerrain.Invoke(chunk.Compiler, new object[] { center, extent + chunk.Map.m_scale, delta,
                                 true, 0f });
                         }
@@ -267,10 +267,10 @@ namespace WispShovel.Valheim
                         else
                         {
                             var difference = chunk.Map.GetHeight(sample.X, sample.Y) - sample.Height;
-                            // Lower counts only a drop and raise only a rise; level accepts either
+                            // Dig counts only a drop and raise only a rise; level accepts either
                             // direction.
                             changed = mode == ToolMode.Level ? Mathf.Abs(difference) > Epsilon :
-                                mode == ToolMode.Lower ? difference < -Epsilon : difference > Epsilon;
+                                mode == ToolMode.Dig ? difference < -Epsilon : difference > Epsilon;
                         }
                         // Unchanged vertices are reset to their stored values and dropped, so an
                         // edit with no visible effect leaves no modified flags.

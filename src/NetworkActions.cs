@@ -53,7 +53,7 @@ namespace WispShovel.Valheim
             if (!player.HaveStamina(BuildStamina(player, item))) return false;
             // A rectangle is checked through its circumscribed circle, half the diagonal; a 6 by 8
             // area gives radius 5.
-            float protectionRadius = area.Shape == Shape.Circle ? (float)area.Radius : (float)System.Math.Sqrt(area.Width * area.Width + area.Length * area.Length) / 2f;
+            float protectionRadius = area.Shape == AreaShape.Circle ? (float)area.Radius : (float)System.Math.Sqrt(area.Width * area.Width + area.Length * area.Length) / 2f;
             return protectionRadius > 0f && protectionRadius <= 32f && TerrainProtection.OutsideNoBuildLocations(center, protectionRadius) &&
                 PrivateArea.CheckAccess(center, protectionRadius, false, true) &&
                 player.GetInventory().CountItems(stoneName) >= StoneCost(controls.State.Mode, area, config);

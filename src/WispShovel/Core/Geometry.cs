@@ -20,6 +20,28 @@ public readonly struct Area {
     public double ForwardZ { get; }
 
     /// <summary>
+    /// Sizes must be finite and positive: the radius is capped at half the maximum, each side at
+    /// the maximum. A square is squareSize by squareSize; Longitudinal lays the length along the
+    /// forward axis and the width across it, Transverse swaps the two. The forward vector is
+    /// normalised, and a non-finite or zero forward throws.
+    /// </summary>
+    public Area(AreaShape shape, double circleRadius, double squareSize, double rectangleWidth, double rectangleLength, double maxSize, double forwardX, double forwardZ) {
+        if (!Enum.IsDefined(typeof(AreaShape), shape)) throw new ArgumentOutOfRangeException(nameof(shape));
+        if (!Finite(maxSize) || maxSize <= 0) throw new ArgumentOutOfRangeException(nameof(maxSize), "Size must be finite and positive.");
+        double forward = Math.Sqrt(forwardX * forwardX + forwardZ * forwardZ);
+        if (!Finite(forward) || forward == 0) throw new ArgumentException("Forward must be finite and non-zero.", nameof(forwardX));
+        Shape = shape; ForwardX = forwardX / forward; ForwardZ = forwardZ / forward;
+        Radius = ClampSize(circleRadius, maxSize / 2);
+        double square = ClampSize(squareSize, maxSize), width = ClampSize(rectangleWidth, maxSize), length = ClampSize(rectangleLength, maxSize);
+        (Width, Length) = shape switch {
+            AreaShape.Circle => (2 * Radius, 2 * Radius),
+            AreaShape.Square => (square, square),
+            AreaShape.Longitudinal => (width, length),
+            _ => (length, width)
+        };
+    }
+
+    /// <summary>
     /// For non-circle shapes, the offset is projected onto the forward axis and onto its
     /// perpendicular, and each projection is compared with half the length and half the width.
     /// </summary>

@@ -1,0 +1,27 @@
+// Stand-in for the TextMesh Pro text library (TMPro namespace): plain working replacement written from
+// the plug-in's calls.
+namespace TMPro
+{
+    using System;
+    using UnityEngine;
+
+    // Horizontal and vertical parts are separate bits, so Top | Left combines them.
+    [Flags]
+    public enum TextAlignmentOptions
+    {
+        Left = 1, Center = 2, Right = 4, Justified = 8,
+        Top = 0x100, Middle = 0x200, Bottom = 0x400,
+        TopLeft = Top | Left, Midline = Middle | Center
+    }
+
+    // A text label; its object always carries a RectTransform.
+    public class TMP_Text : MonoBehaviour
+    {
+        public string text = "";
+        public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
+        public Color color = Color.white;
+        public float fontSize = 36f;
+        internal override bool UsesRectTransform => true;
+        public RectTransform rectTransform => (RectTransform)transform;
+    }
+}
