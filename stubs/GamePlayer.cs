@@ -121,7 +121,9 @@ public class Player : Humanoid
         m_lastUpdate = Time.time;
         if (IsDead()) return;
         if (GetBuildTool() != null) UpdatePlacement(true, dt);
-        else if (ZInput.GetButtonDown("Attack")) StartAttack(null, false);
+        // The attack button places the ghost's piece when there is a ghost (placing is not stood in),
+        // and otherwise attacks with the right-hand item.
+        if (ZInput.GetButtonDown("Attack") && !m_placementGhost) StartAttack(null, false);
     }
 
     // Materials become known once they have been in the inventory.
@@ -551,7 +553,13 @@ public class Recipe
 
 public class CraftingStation : MonoBehaviour
 {
+    private static readonly List<CraftingStation> s_all = new List<CraftingStation>();
     public string m_name = "";
+    public float m_rangeBuild = 20f;
+    private void Awake() => s_all.Add(this);
+    private void OnDestroy() => s_all.Remove(this);
+    public static bool HaveStationInRange(string name, Vector3 point) =>
+        s_all.Exists(s => s && s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild);
 }
 
 public class ObjectDB : MonoBehaviour
@@ -687,6 +695,7 @@ public class ItemStand : MonoBehaviour
     public Transform m_displayPoint;
     [NonSerialized] private GameObject m_visualItem;
     [NonSerialized] private ItemDrop.ItemData m_item;
+    [NonSerialized] private int m_visualHash, m_visualVariant;
 
     public ItemDrop.ItemData GetItem() => m_item;
     public void SetItem(ItemDrop.ItemData item)
@@ -699,6 +708,9 @@ public class ItemStand : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetVisualItem(int itemHash, int variant)
     {
+        // The same item already on display is kept as it is.
+        if (m_visualItem && itemHash == m_visualHash && variant == m_visualVariant) return;
+        m_visualHash = itemHash; m_visualVariant = variant;
         if (m_visualItem) Destroy(m_visualItem);
         m_visualItem = null;
         if (itemHash == 0 || !ObjectDB.instance) return;
@@ -753,7 +765,31 @@ public abstract class GuiWindow<T> : MonoBehaviour where T : GuiWindow<T>
     protected static bool Visible() => instance && instance.m_visible;
 }
 
-public class InventoryGui : GuiWindow<InventoryGui> { public static bool IsVisible() => Visible(); }
+public class InventoryGui : GuiWindow<InventoryGui>
+{
+    public static bool IsVisible() => Visible();
+
+    // Crafts a recipe (upgrade null) or upgrades an item by one quality level, as the crafting window
+    // does: the recipe must be listed for the player and its station in range; the level's materials
+    // are taken and the item gets the full durability of its new quality. Null with a reason on refusal.
+    public static ItemDrop.ItemData DoCrafting(Player player, Recipe recipe, ItemDrop.ItemData upgrade, out string error)
+    {
+        var available = new List<Recipe>();
+        player.GetAvailableRecipes(ref available);
+        int quality = upgrade == null ? 1 : upgrade.m_quality + 1;
+        error = !available.Contains(recipe) ? "recipe not known"
+            : recipe.m_craftingStation && !CraftingStation.HaveStationInRange(recipe.m_craftingStation.m_name, player.transform.position) ? "no " + recipe.m_craftingStation.m_name + " in range"
+            : upgrade != null && quality > upgrade.m_shared.m_maxQuality ? "already at the highest quality"
+            : !player.HaveRequirements(recipe.m_resources, quality) ? "missing materials"
+            : upgrade == null && !player.GetInventory().CanAddItem(recipe.m_item.m_itemData, recipe.m_amount) ? "inventory full" : null;
+        if (error != null) return null;
+        player.ConsumeResources(recipe.m_resources, quality);
+        var item = upgrade ?? player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        item.m_quality = quality;
+        item.m_durability = item.GetMaxDurability(quality);
+        return item;
+    }
+}
 public class StoreGui : GuiWindow<StoreGui> { public static bool IsVisible() => Visible(); }
 public class Menu : GuiWindow<Menu> { public static bool IsVisible() => Visible(); }
 public class TextInput : GuiWindow<TextInput> { public static bool IsVisible() => Visible(); }

@@ -1,5 +1,5 @@
 // Stand-in for the game's world, network and save types (global namespace): plain working
-// replacement written from the plug-in's calls. Networking over TCP is not part of it yet.
+// replacement written from the plug-in's calls. The TCP network on loopback is in GameNetwork.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,7 +101,7 @@ public static class ZDOVars
 }
 
 /// <summary>One networked object's data: values keyed by name hash, owner, position and prefab.</summary>
-public class ZDO
+public partial class ZDO
 {
     public ZDOID m_uid;
     // Bumped by every data change, so peers can tell a newer copy.
@@ -186,7 +186,7 @@ public class ZDO
 }
 
 /// <summary>Registry of every ZDO this process knows.</summary>
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -234,7 +234,7 @@ public class ZDOMan
     }
 }
 
-public class ZNetPeer
+public partial class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID;
@@ -242,7 +242,7 @@ public class ZNetPeer
     public string m_playerName = "";
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static readonly long s_uid = NewUid();
@@ -261,7 +261,7 @@ public class ZNet : MonoBehaviour
         return uid;
     }
     private void Awake() { instance = this; if (ZDOMan.instance == null) new ZDOMan(); }
-    private void OnDestroy() { if (instance == this) { instance = null; ZDOMan.instance = null; } }
+    private void OnDestroy() { StopNetwork(); if (instance == this) { instance = null; ZDOMan.instance = null; } }
 
     // One player on their own world: a server that accepts no connections.
     public static bool IsSinglePlayer => instance && instance.m_isServer && !instance.m_openServer;
@@ -705,6 +705,8 @@ public class TerrainComp : MonoBehaviour
         return s_instances.FirstOrDefault(c => c && ZoneSystem.GetZone(c.transform.position) == zone);
     }
     public bool IsOwner() => m_nview && m_nview.IsOwner();
+    // Loads the edits again after the ZDO's data arrived from another peer.
+    internal void Reload() { if (m_initialized) { m_initialized = false; Initialize(); } }
 
     // Binds to the zone's heightmap and loads saved edits; false until the ZDO and map exist.
     internal bool Initialize()

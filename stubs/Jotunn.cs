@@ -3,6 +3,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -91,6 +93,8 @@ namespace Jotunn.Entities
             ItemDrop.m_itemData = ItemDrop.m_itemData.Clone();
             var shared = ItemDrop.m_itemData.m_shared;
             if (itemConfig.Name != null) shared.m_name = itemConfig.Name;
+            if (itemConfig.Description != null) shared.m_description = itemConfig.Description;
+            if (itemConfig.Icon) shared.m_icons = new[] { itemConfig.Icon };
             shared.m_maxStackSize = itemConfig.StackSize;
             var resources = new List<Piece.Requirement>();
             foreach (var (item, amount, perLevel) in itemConfig.Requirements)
@@ -127,8 +131,12 @@ namespace Jotunn.Entities
         // Host-facing: the coroutine a package arriving on the server / on a client runs.
         public CoroutineHandler OnServerReceive { get; }
         public CoroutineHandler OnClientReceive { get; }
-        public void SendPackage(long target, ZPackage package) =>
-            throw new NotImplementedException("Sending an RPC package over the network is not implemented yet.");
+        // Carries the package to the peer with that uid, where its receive coroutine runs.
+        public void SendPackage(long target, ZPackage package)
+        {
+            if (!ZNet.instance) throw new InvalidOperationException("No network is running.");
+            ZNet.instance.SendRpc(target, Name, package);
+        }
     }
 }
 
@@ -213,6 +221,34 @@ namespace Jotunn.Managers
         // The registered files; entries tagged IsAdminOnly are the ones a server sends to clients.
         public IReadOnlyList<ConfigFile> CustomConfigs => configs;
         public void RegisterCustomConfig(ConfigFile config) { if (!configs.Contains(config)) configs.Add(config); }
+
+        // Server side, for a joining client: every admin-only entry as file name, section, key and value.
+        internal void WriteAdminOnly(ZPackage pkg)
+        {
+            var list = configs.SelectMany(f => f.Entries.Where(IsAdminOnly)).ToList();
+            pkg.Write(list.Count);
+            foreach (var e in list)
+            {
+                pkg.Write(Path.GetFileName(e.ConfigFile.ConfigFilePath)); pkg.Write(e.Definition.Section);
+                pkg.Write(e.Definition.Key); pkg.Write(e.GetSerializedValue());
+            }
+        }
+        // Client side: takes the server's values for its own admin-only entries, without writing them to its file.
+        internal void ApplyAdminOnly(ZPackage pkg)
+        {
+            for (int i = pkg.ReadInt(); i > 0; i--)
+            {
+                string file = pkg.ReadString(), section = pkg.ReadString(), key = pkg.ReadString(), value = pkg.ReadString();
+                foreach (var e in configs.Where(f => Path.GetFileName(f.ConfigFilePath) == file).SelectMany(f => f.Entries).ToList())
+                {
+                    if (e.Definition.Section != section || e.Definition.Key != key || !IsAdminOnly(e)) continue;
+                    bool save = e.ConfigFile.SaveOnConfigSet; e.ConfigFile.SaveOnConfigSet = false;
+                    try { e.SetSerializedValue(value); } finally { e.ConfigFile.SaveOnConfigSet = save; }
+                }
+            }
+        }
+        private static bool IsAdminOnly(ConfigEntryBase e) =>
+            e.Description?.Tags?.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly == true) == true;
     }
 
     public sealed class NetworkManager
