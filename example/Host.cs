@@ -17,7 +17,7 @@ using WispShovel.Valheim;
 
 namespace WispShovel.Example
 {
-    public sealed class Host
+    public sealed partial class Host
     {
         public World World { get; private set; }
         public Plugin Plugin { get; private set; }
@@ -28,27 +28,47 @@ namespace WispShovel.Example
         private long frames;
         private int shownMessages;
 
-        // Starts the game for a role ("single" or "server" here; the multiplayer roles come with the network).
-        public static Host Start(string role, string data, int seed = 1)
+        public string Role { get; private set; }
+        // The server's port (the one listened on, or joined).
+        public int Port { get; private set; }
+
+        // Starts the game for a role: single, server (dedicated: no graphics device, no player), host
+        // (a server with its own player) or client (joins 127.0.0.1 at port; port 0 for a server picks one).
+        public static Host Start(string role, string data, int seed = 1, int port = 0)
         {
-            if (role != "single" && role != "server") throw new ArgumentException("role " + role + " is not yet supported");
-            var host = new Host { Data = Path.GetFullPath(data) };
+            if (Array.IndexOf(new[] { "single", "server", "host", "client" }, role) < 0) throw new ArgumentException("no role " + role);
+            bool server = role == "server" || role == "host", client = role == "client";
+            var host = new Host { Data = Path.GetFullPath(data), Role = role, Port = port };
             EngineHost.GraphicsDeviceType = role == "server" ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
             EngineHost.DeclareShader("Custom/Creature", "_EmissionColor");
             UnityEngine.Random.InitState(seed);
             Paths.ConfigPath = Path.Combine(host.Data, "config");
             Paths.CachePath = Path.Combine(host.Data, "cache");
-            host.World = World.Layout(host.Data, seed, true, role == "server");
+            host.World = World.Layout(host.Data, seed, !client, server);
             // BepInEx loads the plug-in; Jotunn then announces the game's prefabs.
             host.Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             Localization.OnLanguageChange += FeedTranslations;
             Localization.Initialize("English");
-            host.World.Populate();
-            if (role != "server") host.World.Spawn(1000 + seed);
+            host.World.Populate(!client);
+            if (server) host.Port = ZNet.instance.StartServer(port, role == "server");
+            if (client) host.Join();
+            if (role != "server") host.World.Spawn(client ? 2000 + (int)((uint)host.Data.GetStableHashCode() % 1000) : 1000 + seed);
             host.RunFrames(3);
             return host;
         }
+
+        // Joins the server at Port; done once the server peer (world id, admin-only settings) is there.
+        private void Join()
+        {
+            ZNet.instance.Connect(Port, Path.GetFileName(Data));
+            for (int i = 0; i < 600 && ZNet.instance.GetServerPeer() == null; i++) RunFrames(1);
+            if (ZNet.instance.GetServerPeer() == null) { Stop(); throw new InvalidOperationException("could not join 127.0.0.1:" + Port); }
+        }
+
+        // What the role's network shows: the port listened on, or the server joined.
+        public string Status() => Role == "client" ? "joined 127.0.0.1:" + Port + " (world " + ZNet.instance.GetWorldUID() + ")"
+            : Role == "single" ? "" : "listening on 127.0.0.1:" + Port + (Role == "server" ? " (dedicated, no player)" : " (with a local player)");
 
         // What the mod loader does for the game's language: the registered texts become its words.
         private static void FeedTranslations()
@@ -60,8 +80,11 @@ namespace WispShovel.Example
 
         public void Stop()
         {
+            // The game saves the character when it quits.
+            if (World?.Player) { var profile = Game.instance.GetPlayerProfile(); profile.SavePlayerData(World.Player); profile.Save(); }
             Localization.OnLanguageChange -= FeedTranslations;
             Localization.Shutdown();
+            SynchronizationManager.Instance.Reset();
             EngineHost.Reset();
             ZInput.Reset();
             EngineHost.GraphicsDeviceType = GraphicsDeviceType.Null;
@@ -79,7 +102,8 @@ namespace WispShovel.Example
             }
         }
 
-        public void Wait(float seconds) => RunFrames(Math.Max(1, (int)(seconds * 60f)));
+        // Runs frames until the seconds have passed on the game's clock (frames that lag behind catch up fast).
+        public void Wait(float seconds) { float end = Time.unscaledTime + seconds; do RunFrames(1); while (Time.unscaledTime < end); }
 
         public ConfigFile Config => SynchronizationManager.Instance.CustomConfigs.Last(c => c.ConfigFilePath == Path.GetFullPath(ConfigFile));
         public ConfigEntryBase Setting(string sectionAndKey) =>
@@ -94,15 +118,22 @@ namespace WispShovel.Example
         // Runs one script command, then a few frames; returns what it shows.
         public string Execute(string line)
         {
-            var f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            if (f.Length == 0 || f[0].StartsWith("#")) return "";
+            if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) return "";
             var o = new StringBuilder();
-            try { Command(f, o); }
-            catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is NullReferenceException)
+            // Commands joined by ';' run in the same moment (e.g. an attack and a pick-up before its answer).
+            foreach (var part in line.Split(';'))
             {
-                o.Append(f[0] + ": " + e.Message);
+                var f = part.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length == 0) continue;
+                if (o.Length > 0) o.Append('\n');
+                try { Command(f, o); }
+                catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is NullReferenceException)
+                {
+                    o.Append(f[0] + ": " + e.Message);
+                }
             }
             RunFrames(3);
+            Answer(o);
             var messages = MessageHud.instance ? MessageHud.instance.m_messages : new List<KeyValuePair<MessageHud.MessageType, string>>();
             for (; shownMessages < messages.Count; shownMessages++) o.Append("\nmessage: " + messages[shownMessages].Value);
             return o.ToString().Trim('\n');
@@ -133,8 +164,10 @@ namespace WispShovel.Example
                 case "attack":
                     var anim = Player.GetZAnim().m_triggers;
                     int before = anim.Count; float stamina = Player.m_stamina;
-                    ZInput.SetButton("Attack", true); RunFrames(1); ZInput.SetButton("Attack", false);
                     var hand = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped);
+                    var settled = Settlement(hand); attackedAt = Time.time;
+                    ZInput.SetButton("Attack", true); RunFrames(1); ZInput.SetButton("Attack", false);
+                    if (anim.Count > before) report = settled;
                     o.Append("attack with " + (hand == null ? "bare hands" : Name(hand)) + ": " + (anim.Count > before
                         ? $"started ({anim[anim.Count - 1]}, stamina {stamina:0} -> {Player.m_stamina:0})" : "none"));
                     break;
@@ -155,7 +188,7 @@ namespace WispShovel.Example
                     break;
                 case "wait": Wait(float.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture)); o.Append("waited " + f[1] + " s"); break;
                 case "show": Show(f.Length > 1 ? f[1] : "state", o); break;
-                default: throw new ArgumentException("unknown command");
+                default: if (!ShovelCommand(f, o) && !NetCommand(f, o)) throw new ArgumentException("unknown command"); break;
             }
         }
 
@@ -181,6 +214,7 @@ namespace WispShovel.Example
                 o.Append("\nlight under " + light.transform.parent.name + "; mist clearer under " + attach.Find("WispShovelMistClear")?.parent.name + "; back anchor " + (shovel.transform.Find("attach_back") ? "copied" : "missing"));
                 o.Append("\nclient parts: " + string.Join(", ", new Component[] { Plugin.GetComponent<ShovelControls>(), Plugin.GetComponent<AreaPreview>(), Plugin.GetComponent<NetworkActions>() }.Where(c => c).Select(c => c.GetType().Name).DefaultIfEmpty("none")));
             }
+            else if (what == "tool") ShowTool(o);
             else if (what == "menu")
             {
                 var menu = shovel.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;

@@ -24,15 +24,23 @@ namespace WispShovel.Example
                 System.Console.Error.WriteLine("usage: --role single|server|host|client --data <folder> [--port <n>] [--seed <n>]");
                 return 2;
             }
-            if (role != "single")
+            Host host;
+            try { host = Host.Start(role, data, seed, port); }
+            catch (Exception e) when (e is InvalidOperationException || e is System.Net.Sockets.SocketException)
             {
-                System.Console.WriteLine("role " + role + " (port " + port + "): not yet supported");
+                System.Console.Error.WriteLine(role + ": " + e.Message);
                 return 1;
             }
-            var host = Host.Start(role, data, seed);
             System.Console.WriteLine("started " + role + " in " + data + " (seed " + seed + ")");
-            for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";)
+            if (role != "single") System.Console.WriteLine(host.Status());
+            // Standard input is read on its own thread, so the game keeps running frames (and serving
+            // its peers) while no command is waiting.
+            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() => { for (string l; (l = System.Console.ReadLine()) != null;) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+            while (!lines.IsCompleted)
             {
+                if (!lines.TryTake(out string line)) { host.RunFrames(1); continue; }
+                if (line.Trim() == "quit") break;
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
                 System.Console.WriteLine("> " + line.Trim());
                 string shown = host.Execute(line);

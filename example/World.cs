@@ -2,6 +2,7 @@
 // and a small world (terrain around the player, a forge, an item stand, a no-build location, another
 // player's ward). It is the host's part, not the plug-in's.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using TMPro;
 using UnityEngine;
@@ -134,44 +135,56 @@ namespace WispShovel.Example
             var stand = Prefab("itemstand", typeof(ZNetView), typeof(ItemStand));
             stand.GetComponent<ItemStand>().m_displayPoint = Child(stand, "display", new Vector3(0f, 1f, 0.1f), Vector3.zero).transform;
             compiler = Prefab("_TerrainCompiler", typeof(ZNetView), typeof(TerrainComp));
-            Prefab("RuinedTower", typeof(Location)).GetComponent<Location>().m_exteriorRadius = 12f;
-            Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea)).GetComponent<PrivateArea>().m_radius = 10f;
+            // The world's location table exists before the plug-in starts (its server indexes it then).
+            var ruin = Prefab("RuinedTower", typeof(Location));
+            ruin.GetComponent<Location>().m_exteriorRadius = 8f;
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new ZoneSystem.AssetRef(ruin) });
+            Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea)).GetComponent<PrivateArea>().m_radius = 8f;
             Prefab("Player", typeof(ZNetView), typeof(Player), typeof(ZSyncAnimation));
         }
 
         private GameObject Place(string prefab, float x, float z, float yaw = 0f) =>
             ZNetScene.instance.CreateObject(ZNetScene.instance.GetPrefab(prefab.GetStableHashCode()), new Vector3(x, heightAt(x, z), z), Quaternion.Euler(0f, yaw, 0f));
 
-        // Terrain in the 3 x 3 zones around the origin, and the world's objects.
-        public void Populate()
+        // Terrain in the 5 x 5 zones around the origin (an edit needs the zones 64 m around it loaded), and
+        // the world's objects. A client lays out only what is not networked: the item stand, the ward and
+        // the terrain ZDOs arrive from the server.
+        public void Populate(bool networked = true)
         {
-            for (int i = -1; i <= 1; i++)
-                for (int j = -1; j <= 1; j++)
+            var maps = new List<Heightmap>();
+            for (int i = -2; i <= 2; i++)
+                for (int j = -2; j <= 2; j++)
                 {
                     var go = new GameObject("Heightmap " + i + "," + j);
                     go.transform.position = ZoneSystem.GetZonePos(new Vector2s(i, j));
                     var map = go.AddComponent<Heightmap>();
                     map.m_terrainCompilerPrefab = compiler;
                     map.Generate(heightAt);
+                    maps.Add(map);
                 }
             Place("forge", 4f, 6f);
+            Ruin = Place("RuinedTower", 15f, 0f).GetComponent<Location>();
+            ZoneSystem.instance.RegisterLocation(ZoneSystem.instance.m_locations[0], Ruin.transform.position);
+            if (!networked) return;
             Stand = Place("itemstand", -3f, 5f, 30f).GetComponent<ItemStand>();
-            var ruin = ZNetScene.instance.GetPrefab("RuinedTower".GetStableHashCode());
-            var location = new ZoneSystem.ZoneLocation { m_prefab = new ZoneSystem.AssetRef(ruin) };
-            ZoneSystem.instance.m_locations.Add(location);
-            Ruin = Place("RuinedTower", 40f, -30f).GetComponent<Location>();
-            ZoneSystem.instance.RegisterLocation(location, Ruin.transform.position);
-            Ward = Place("guard_stone", -45f, 40f).GetComponent<PrivateArea>();
+            Ward = Place("guard_stone", -15f, 0f).GetComponent<PrivateArea>();
             Ward.GetComponent<Piece>().SetCreator(OtherPlayerId);
             Ward.SetEnabled(true);
+            // A server keeps every zone's terrain ZDO, at first without owner: it goes to the first
+            // player standing in the zone.
+            if (ZNet.instance.m_openServer)
+                foreach (var map in maps) map.GetAndCreateTerrainCompiler().GetComponent<ZNetView>().GetZDO().SetOwner(0L);
         }
 
-        // The local player at the origin, looking north, with the camera at their eyes.
+        // The local player at the origin, looking north, with the camera at their eyes; a saved
+        // character (id, position, inventory) is loaded into it, as the game does.
         public Player Spawn(long playerId)
         {
             Player = Place("Player", 0f, 0f).GetComponent<Player>();
             Player.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, playerId);
             Player.SetLocalPlayer();
+            var profile = Game.instance.GetPlayerProfile();
+            if (profile.Load()) profile.LoadPlayerData(Player);
             Player.SetLookDir(Vector3.forward);
             var camera = new GameObject("GameCamera").AddComponent<GameCamera>();
             camera.transform.position = Player.GetEyePoint();

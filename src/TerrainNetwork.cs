@@ -246,7 +246,7 @@ namespace WispShovel.Valheim
                 JournalDecision existing = journal.Lookup(request.Id, playerId, digest);
                 // A journal entry that already exists is answered from the journal, so a repeated
                 // request never applies terrain changes twice.
-                if (existing != JournalDecision.Started) { result = ReplyFor(existing); return false; }
+                if (existing != JournalDecision.Unknown) { result = ReplyFor(existing); return false; }
                 bool resolved = RemoteAccessValidator.TryResolveActor(sender, request.Actor, out Player player, out long ignoredPlayerId) &&
                          player != null;
                 // When the actor cannot be resolved to a Player on this machine, the action has to

@@ -2,6 +2,7 @@
 // replacement written from the plug-in's calls. Methods the plug-in patches with Harmony are NoInlining.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -137,6 +138,17 @@ public class Player : Humanoid
         return view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : 0L;
     }
 
+    // The character as the profile keeps it: position, then the inventory (equipped items re-equipped).
+    public void Save(ZPackage pkg) { pkg.Write(transform.position); GetInventory().Save(pkg); }
+    public void Load(ZPackage pkg)
+    {
+        transform.position = pkg.ReadVector3();
+        var view = GetComponent<ZNetView>();
+        if (view && view.IsValid()) view.GetZDO().SetPosition(transform.position);
+        GetInventory().Load(pkg);
+        foreach (var item in GetInventory().GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item); }
+    }
+
     public void SetLookDir(Vector3 dir) => m_lookDir = dir;
     public Vector3 GetLookDir() => m_lookDir;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * m_eyeHeight;
@@ -253,18 +265,19 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    // Spawns the item's drop prefab at the point holding a copy of the item with the given stack.
+    // Spawns the item's drop prefab in the world at the point (networked when it has a ZNetView),
+    // holding a copy of the item with the given stack.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item == null || !item.m_dropPrefab || amount <= 0) return null;
-        GameObject copy = Instantiate(item.m_dropPrefab, (Transform)null, false);
-        copy.transform.position = position;
-        copy.transform.rotation = rotation;
+        GameObject copy = ZNetScene.instance ? ZNetScene.instance.CreateObject(item.m_dropPrefab, position, rotation) : Instantiate(item.m_dropPrefab, position, rotation);
+        copy.name = item.m_dropPrefab.name;
         var drop = copy.GetComponent<ItemDrop>();
         if (!drop) { Destroy(copy); return null; }
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;
+        copy.SetActive(true);
         return drop;
     }
 
@@ -451,6 +464,33 @@ public class Inventory
         }
         Changed();
         return true;
+    }
+
+    // Each stack by its prefab name with quality, durability, variant, world level, equipped flag and custom data.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (var item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab ? item.m_dropPrefab.name : ""); pkg.Write(item.m_stack); pkg.Write(item.m_quality); pkg.Write(item.m_durability);
+            pkg.Write(item.m_variant); pkg.Write(item.m_worldLevel); pkg.Write(item.m_equipped); pkg.Write(item.m_customData.Count);
+            foreach (var pair in item.m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        }
+    }
+    // Items whose prefab is no longer known are dropped, as the game does.
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(pkg.ReadString()) : null;
+            var item = prefab ? prefab.GetComponent<ItemDrop>().m_itemData.Clone() : new ItemDrop.ItemData();
+            item.m_dropPrefab = prefab; item.m_stack = pkg.ReadInt(); item.m_quality = pkg.ReadInt(); item.m_durability = pkg.ReadSingle();
+            item.m_variant = pkg.ReadInt(); item.m_worldLevel = pkg.ReadInt(); item.m_equipped = pkg.ReadBool();
+            for (int c = pkg.ReadInt(); c > 0; c--) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            if (prefab) m_inventory.Add(item);
+        }
+        Changed();
     }
 
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
@@ -649,6 +689,9 @@ public static class ZInput
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
+    // The wheel zooms the camera (a distance kept for the host to show; the view stays at the eyes).
+    public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 8f;
+    private void Update() { float wheel = ZInput.GetMouseScrollWheel(); if (wheel != 0f) m_distance = Math.Clamp(m_distance - wheel, m_minDistance, m_maxDistance); }
     protected virtual void Awake() => instance = this;
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 }

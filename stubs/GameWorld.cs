@@ -345,12 +345,37 @@ public static class SaveSystem
     public static void SetSessionFlag(SaveSystemSessionFlags flag, bool on) => s_flags = on ? s_flags | flag : s_flags & ~flag;
 }
 
+// The character file: the player id and the character's data (see Player.Save), written whole.
 public class PlayerProfile
 {
     public string m_filename;
-    // Character saving belongs to a later issue.
-    public void SavePlayerData(Player player) => throw new NotImplementedException("Character saving is not implemented yet.");
-    public bool Save() => throw new NotImplementedException("Character saving is not implemented yet.");
+    public long m_playerID;
+    private byte[] m_playerData;
+    public void SavePlayerData(Player player) { var pkg = new ZPackage(); player.Save(pkg); m_playerData = pkg.GetArray(); m_playerID = player.GetPlayerID(); }
+    public void LoadPlayerData(Player player)
+    {
+        if (m_playerData == null) return;
+        var view = player.GetComponent<ZNetView>();
+        if (m_playerID != 0 && view && view.IsValid()) view.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
+        player.Load(new ZPackage(m_playerData));
+    }
+    public bool Save()
+    {
+        if (m_playerData == null || string.IsNullOrEmpty(m_filename)) return false;
+        var pkg = new ZPackage(); pkg.Write(1); pkg.Write(m_playerID); pkg.Write(m_playerData);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(m_filename)));
+        File.WriteAllBytes(m_filename + ".new", pkg.GetArray());
+        File.Move(m_filename + ".new", m_filename, true);
+        return true;
+    }
+    public bool Load()
+    {
+        if (string.IsNullOrEmpty(m_filename) || !File.Exists(m_filename)) return false;
+        var pkg = new ZPackage(File.ReadAllBytes(m_filename));
+        if (pkg.ReadInt() != 1) return false;
+        m_playerID = pkg.ReadLong(); m_playerData = pkg.ReadByteArray();
+        return true;
+    }
 }
 
 public class Game : MonoBehaviour

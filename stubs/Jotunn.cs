@@ -221,6 +221,8 @@ namespace Jotunn.Managers
         // The registered files; entries tagged IsAdminOnly are the ones a server sends to clients.
         public IReadOnlyList<ConfigFile> CustomConfigs => configs;
         public void RegisterCustomConfig(ConfigFile config) { if (!configs.Contains(config)) configs.Add(config); }
+        // Host-facing: forgets every registered file when the game stops, so a restarted game registers anew.
+        public void Reset() => configs.Clear();
 
         // Server side, for a joining client: every admin-only entry as file name, section, key and value.
         internal void WriteAdminOnly(ZPackage pkg)
