@@ -78,8 +78,11 @@ namespace WispShovel.Example
                 foreach (var pair in words.GetTranslations(language)) Localization.instance.AddWord(pair.Key, pair.Value);
         }
 
+        public bool Stopped { get; private set; }
         public void Stop()
         {
+            if (Stopped) return;
+            Stopped = true;
             // The game saves the character when it quits.
             if (World?.Player) { var profile = Game.instance.GetPlayerProfile(); profile.SavePlayerData(World.Player); profile.Save(); }
             Localization.OnLanguageChange -= FeedTranslations;
@@ -126,6 +129,8 @@ namespace WispShovel.Example
                 var f = part.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length == 0) continue;
                 if (o.Length > 0) o.Append('\n');
+                // quit joined to other commands ends the game at once, without another frame.
+                if (f[0] == "quit") { if (report != null) o.Append(report().TrimStart('\n') + '\n'); Stop(); return o.Append("quit").ToString(); }
                 try { Command(f, o); }
                 catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is NullReferenceException)
                 {

@@ -45,6 +45,7 @@ namespace WispShovel.Example
                 System.Console.WriteLine("> " + line.Trim());
                 string shown = host.Execute(line);
                 if (shown.Length > 0) System.Console.WriteLine(shown);
+                if (host.Stopped) break;
             }
             host.Stop();
             return 0;

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 
@@ -143,14 +144,30 @@ namespace WispShovel.Example
             Prefab("Player", typeof(ZNetView), typeof(Player), typeof(ZSyncAnimation));
         }
 
+        // A networked object that the world's save holds gets its instance bound to the saved ZDO, not a new one.
         private GameObject Place(string prefab, float x, float z, float yaw = 0f) =>
-            ZNetScene.instance.CreateObject(ZNetScene.instance.GetPrefab(prefab.GetStableHashCode()), new Vector3(x, heightAt(x, z), z), Quaternion.Euler(0f, yaw, 0f));
+            ZNetScene.instance.CreateObject(ZNetScene.instance.GetPrefab(prefab.GetStableHashCode()), new Vector3(x, heightAt(x, z), z), Quaternion.Euler(0f, yaw, 0f), Saved(prefab, new Vector3(x, 0f, z)));
+
+        // The saved ZDO of that prefab in the zone at point that has no instance yet (null: none).
+        private static ZDO Saved(string prefab, Vector3 point) => ZDOMan.instance.GetAllZDOs().FirstOrDefault(zdo => zdo.GetPrefab() == prefab.GetStableHashCode() &&
+            ZoneSystem.GetZone(zdo.GetPosition()) == ZoneSystem.GetZone(point) && !ZNetScene.instance.FindInstance(zdo.m_uid));
+
+        // Loads the world's saved objects, as the game does at start: characters are not kept (their
+        // players bring them), the server owns the rest.
+        private static void Load(string path)
+        {
+            if (!File.Exists(path)) return;
+            ZDOMan.instance.Load(File.ReadAllBytes(path));
+            foreach (var zdo in ZDOMan.instance.GetAllZDOs().ToList())
+                if (ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.GetComponent<Player>()) ZDOMan.instance.DestroyZDO(zdo); else zdo.SetOwner(ZNet.GetUID());
+        }
 
         // Terrain in the 5 x 5 zones around the origin (an edit needs the zones 64 m around it loaded), and
-        // the world's objects. A client lays out only what is not networked: the item stand, the ward and
-        // the terrain ZDOs arrive from the server.
+        // the world's objects, from the world's save where it has them. A client lays out only what is not
+        // networked: the item stand, the ward and the terrain ZDOs arrive from the server.
         public void Populate(bool networked = true)
         {
+            if (networked) Load(ZNet.instance.m_worldSavePath);
             var maps = new List<Heightmap>();
             for (int i = -2; i <= 2; i++)
                 for (int j = -2; j <= 2; j++)
@@ -161,6 +178,9 @@ namespace WispShovel.Example
                     map.m_terrainCompilerPrefab = compiler;
                     map.Generate(heightAt);
                     maps.Add(map);
+                    // A zone's saved terrain compiler shows its saved edits on the map.
+                    if (Saved(compiler.name, go.transform.position) is { } edits)
+                        ZNetScene.instance.CreateObject(compiler, edits.GetPosition(), Quaternion.identity, edits);
                 }
             Place("forge", 4f, 6f);
             Ruin = Place("RuinedTower", 15f, 0f).GetComponent<Location>();

@@ -159,18 +159,19 @@ public sealed class MultiplayerTests : IDisposable {
     public void ClientThatQuitsBeforeTheReplySettlesOnceAfterJoiningAgain() {
         var (host, port) = Server("host");
         var client = Start("client", "client", port).Send(Kit);
-        var before = client.Send("select Raise").Do("height 2 4", "^height 2 4: ([\\d.]+)");
-        host.Send("freeze 6");
-        client.Send("aim 2 4").Do("attack", "pending Raise \\(no answer, 1 stone\\)");
-        client.Quit();
-        host.Do("journal", "journal: (empty|0 operation)", 20);
+        var before = F(client.Send("select Raise").Do("height 2 4", "^height 2 4: ([\\d.]+)"), 1);
+        // The server applies and journals the raise while the client hangs; the client quits without reading the reply.
+        client.Send("aim 2 4", "attack; freeze 3; quit").Until("pending Raise \\(no answer, 1 stone\\)");
+        Assert.True(client.Process.WaitForExit(20000));
+        host.Do("journal", "^journal: 1 operation.*: \\w+ changed$");
+        Assert.Equal(before + 0.6f, F(host.Do("height 2 4", "^height 2 4: ([\\d.]+)"), 1), 2);
         client = Start("client", "client", port);
         client.Do("waitfor settled", "^settled after");
         client.Do("show tool", "hand: Wisp Shovel 199/200; stone 9; .*nothing pending");
         client.Do("wait 6", "waited");
         client.Do("show tool", "hand: Wisp Shovel 199/200; stone 9; .*nothing pending");
-        Assert.Equal(F(before, 1) + 0.6f, F(client.Do("height 2 4", "^height 2 4: ([\\d.]+)"), 1), 2);
-        host.Do("journal", "1 operation.*: \\w+ changed$");
+        Assert.Equal(before + 0.6f, F(client.Do("height 2 4", "^height 2 4: ([\\d.]+)"), 1), 2);
+        host.Do("journal", "^journal: 1 operation.*: \\w+ changed$");
         client.Quit(); host.Quit();
     }
 }

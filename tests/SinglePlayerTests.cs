@@ -192,7 +192,7 @@ public sealed class SinglePlayerTests : IDisposable {
     }
 
     [Fact]
-    public void EachOperationIsJournaledAndAResentRequestIsAnsweredFromTheJournalOnly() {
+    public void EachOperationIsJournaledAndAResentRequestIsAnsweredFromTheJournalOnlyAlsoAfterARestart() {
         Shovel();
         Run("aim 0 4");
         ZInput.SetButton("Attack", true); host.RunFrames(1); ZInput.SetButton("Attack", false);
@@ -201,13 +201,18 @@ public sealed class SinglePlayerTests : IDisposable {
         var journal = Directory.GetFiles(Path.Combine(dir, "cache", "WispShovel", "operations"), "*.journal");
         Assert.Equal(((ulong)ZNet.instance.GetWorldUID()).ToString("X16") + ".journal", Path.GetFileName(Assert.Single(journal)));
         var heights = Vertices();
-        var network = (TerrainNetwork)typeof(Plugin).GetField("terrainNetwork", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.Plugin);
-        var replies = new List<TerrainReply>();
-        network.Response += (id, reply) => { if (id == pending.Id) replies.Add(reply); };
-        Assert.True(network.Retry(pending.RequestBytes, pending.Id, host.Player.GetZDOID()));
-        Run("wait 0.5");
-        Assert.Equal(new[] { TerrainReply.Changed }, replies);
-        Assert.All(heights, v => Assert.Equal(v.h, Height(v.p)));
-        Assert.Equal(199f, Tool.m_durability);
+        // Started again, the game loads the world from its save: the terrain still shows the dig once.
+        foreach (var restart in new[] { false, true }) {
+            if (restart) Start();
+            Assert.All(heights, v => Assert.Equal(v.h, Height(v.p)));
+            var network = (TerrainNetwork)typeof(Plugin).GetField("terrainNetwork", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.Plugin);
+            var replies = new List<TerrainReply>();
+            network.Response += (id, reply) => { if (id == pending.Id) replies.Add(reply); };
+            Assert.True(network.Retry(pending.RequestBytes, pending.Id, host.Player.GetZDOID()));
+            Run("wait 0.5");
+            Assert.Equal(new[] { TerrainReply.Changed }, replies);
+            Assert.All(heights, v => Assert.Equal(v.h, Height(v.p)));
+            Assert.Equal(199f, Tool.m_durability);
+        }
     }
 }
