@@ -23,17 +23,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
-        public string GUID { get; }
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string dependencyGuid) { DependencyGUID = dependencyGuid; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string dependencyGuid) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -50,7 +47,6 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void LogDebug(object data) => Log("Debug", data);
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
@@ -83,15 +79,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue must be at least minValue");
             MinValue = minValue; MaxValue = maxValue;

@@ -20,10 +20,10 @@ public class Character : MonoBehaviour
     [NonSerialized] private float m_lastStaminaUse = float.MinValue;
     [NonSerialized] private float m_lastRegen = -1f;
 
-    protected virtual void Awake() => m_seman = new SEMan(this);
+    protected virtual void Awake() => m_seman = new SEMan();
     public bool IsDead() => m_health <= 0f;
     public bool IsTeleporting() => m_teleporting;
-    public SEMan GetSEMan() => m_seman ??= new SEMan(this);
+    public SEMan GetSEMan() => m_seman ??= new SEMan();
     public ZSyncAnimation GetZAnim() => GetComponent<ZSyncAnimation>();
     public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
     public void UseStamina(float amount)
@@ -43,11 +43,7 @@ public class Character : MonoBehaviour
     }
 
     // The character's id is the id of the ZDO behind its network view; none without one.
-    public ZDOID GetZDOID()
-    {
-        var view = GetComponent<ZNetView>();
-        return view && view.IsValid() ? view.GetZDO().m_uid : default(ZDOID);
-    }
+    public ZDOID GetZDOID() => ZNetView.ZdoOf(this)?.m_uid ?? default(ZDOID);
 }
 
 public class Humanoid : Character
@@ -56,8 +52,8 @@ public class Humanoid : Character
     [NonSerialized] protected Inventory m_inventory;
     [NonSerialized] private ItemDrop.ItemData m_rightItem;
 
-    protected override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight); }
-    public Inventory GetInventory() => m_inventory ??= new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight);
+    protected override void Awake() { base.Awake(); m_inventory = new Inventory(m_inventoryWidth, m_inventoryHeight); }
+    public Inventory GetInventory() => m_inventory ??= new Inventory(m_inventoryWidth, m_inventoryHeight);
 
     // Every equipped item goes to the right hand; equipping replaces what was there.
     public virtual bool EquipItem(ItemDrop.ItemData item)
@@ -67,13 +63,6 @@ public class Humanoid : Character
         m_rightItem = item;
         item.m_equipped = true;
         return true;
-    }
-
-    public virtual void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (item == null || item != m_rightItem) return;
-        item.m_equipped = false;
-        m_rightItem = null;
     }
 
     protected ItemDrop.ItemData RightItem => m_rightItem;
@@ -132,19 +121,14 @@ public class Player : Humanoid
     public void AddKnownItem(ItemDrop.ItemData item) { if (item?.m_shared != null) m_knownMaterial.Add(item.m_shared.m_name); }
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
 
-    public long GetPlayerID()
-    {
-        var view = GetComponent<ZNetView>();
-        return view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : 0L;
-    }
+    public long GetPlayerID() => ZNetView.ZdoOf(this)?.GetLong(ZDOVars.s_playerID, 0L) ?? 0L;
 
     // The character as the profile keeps it: position, then the inventory (equipped items re-equipped).
     public void Save(ZPackage pkg) { pkg.Write(transform.position); GetInventory().Save(pkg); }
     public void Load(ZPackage pkg)
     {
         transform.position = pkg.ReadVector3();
-        var view = GetComponent<ZNetView>();
-        if (view && view.IsValid()) view.GetZDO().SetPosition(transform.position);
+        ZNetView.ZdoOf(this)?.SetPosition(transform.position);
         GetInventory().Load(pkg);
         foreach (var item in GetInventory().GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item); }
     }
@@ -179,12 +163,6 @@ public class Player : Humanoid
         var tool = GetBuildTool();
         if (tool) { tool.UpdateAvailable(m_knownMaterial, this, false, m_noPlacementCost); SetupPlacementGhost(); }
         return true;
-    }
-
-    public override void UnequipItem(ItemDrop.ItemData item)
-    {
-        base.UnequipItem(item);
-        if (GetBuildTool() == null && m_placementGhost) { Destroy(m_placementGhost); m_placementGhost = null; }
     }
 
     // A recipe is available once its item is set, it is enabled and at least one of its materials is known.
@@ -306,7 +284,7 @@ public class ItemDrop : MonoBehaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
-        public enum AnimationState { Unarmed, OneHanded, TwoHanded }
+        public enum AnimationState { Unarmed, TwoHanded }
 
         [Serializable]
         public class SharedData
@@ -316,7 +294,6 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = Array.Empty<Sprite>();
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public AnimationState m_animationState;
             public Attack m_attack = new Attack();
             public bool m_useDurability;
@@ -353,18 +330,13 @@ public class HitData
 
 public class StatusEffect
 {
-    public string m_name = "";
     public float m_homeItemStaminaModifier;   // fraction of the base cost added to home-item stamina use
 }
 
 public class SEMan
 {
-    private readonly Character m_character;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    public SEMan(Character character) => m_character = character;
     public void AddStatusEffect(StatusEffect effect) { if (effect != null && !m_statusEffects.Contains(effect)) m_statusEffects.Add(effect); }
-    public void RemoveStatusEffect(StatusEffect effect) => m_statusEffects.Remove(effect);
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
     {
         foreach (var effect in m_statusEffects) staminaUse += baseStaminaUse * effect.m_homeItemStaminaModifier;
@@ -382,13 +354,11 @@ public class ZSyncAnimation : MonoBehaviour
 // A grid of one item stack per slot.
 public class Inventory
 {
-    public string m_name;
-    public Sprite m_bkg;
     public int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(int w, int h) { m_width = w; m_height = h; }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
@@ -418,13 +388,6 @@ public class Inventory
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
         Changed();
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        bool removed = m_inventory.Remove(item);
-        if (removed) Changed();
-        return removed;
     }
 
     private static bool Stackable(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
@@ -516,19 +479,10 @@ public class Piece : MonoBehaviour
     public long m_creator;
 
     // A networked piece keeps its creator in its ZDO.
-    public long GetCreator()
-    {
-        var view = GetComponent<ZNetView>();
-        return view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_creator, 0L) : m_creator;
-    }
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-        var view = GetComponent<ZNetView>();
-        if (view && view.IsValid()) view.GetZDO().Set(ZDOVars.s_creator, uid);
-    }
+    public long GetCreator() => ZNetView.ZdoOf(this)?.GetLong(ZDOVars.s_creator, 0L) ?? m_creator;
+    public void SetCreator(long uid) { m_creator = uid; ZNetView.ZdoOf(this)?.Set(ZDOVars.s_creator, uid); }
 
-    public enum PieceCategory { Misc, Crafting, Building, Furniture }
+    public enum PieceCategory { Misc }
 
     [Serializable]
     public class Requirement
@@ -575,7 +529,6 @@ public class PieceTable : MonoBehaviour
 
     public List<Piece> GetAvailablePieces() => m_availablePieces;
     public void SetSelected(Vector2Int p) => m_selectedIndex = p.y * Columns + p.x;
-    public Vector2Int GetSelectedIndex() => new Vector2Int(m_selectedIndex % Columns, m_selectedIndex / Columns);
     public Piece GetSelectedPiece() => m_selectedIndex >= 0 && m_selectedIndex < m_availablePieces.Count ? m_availablePieces[m_selectedIndex] : null;
 }
 
@@ -611,8 +564,6 @@ public class ObjectDB : MonoBehaviour
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
     public GameObject GetItemPrefab(string name) => m_items.Find(p => p && p.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.Find(p => p && p.name.GetStableHashCode() == hash);
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.Find(r => r != null && r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Hud : MonoBehaviour
@@ -642,7 +593,7 @@ public class Hud : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     // Shown messages, oldest first, localized as the player would read them.
     [NonSerialized] public readonly List<KeyValuePair<MessageType, string>> m_messages = new List<KeyValuePair<MessageType, string>>();
@@ -728,22 +679,16 @@ public class Localization
         string.IsNullOrEmpty(text) ? text : Token.Replace(text, m => m_words.TryGetValue(m.Groups[1].Value, out var word) ? word : m.Value);
 }
 
-public class Demister : MonoBehaviour
-{
-    public float m_radius = 6f;
-}
+public class Demister : MonoBehaviour { }
 
 public class ItemStand : MonoBehaviour
 {
     public Transform m_displayPoint;
     [NonSerialized] private GameObject m_visualItem;
-    [NonSerialized] private ItemDrop.ItemData m_item;
     [NonSerialized] private int m_visualHash, m_visualVariant;
 
-    public ItemDrop.ItemData GetItem() => m_item;
     public void SetItem(ItemDrop.ItemData item)
     {
-        m_item = item?.Clone();
         SetVisualItem(item != null && item.m_dropPrefab ? item.m_dropPrefab.name.GetStableHashCode() : 0, item?.m_variant ?? 0);
     }
 
@@ -796,16 +741,13 @@ public class EffectList
     }
 }
 
-// Interface windows that the controls check; the host opens and closes them.
+// Interface windows that the controls check: a window is open while its object is active and enabled.
 public abstract class GuiWindow<T> : MonoBehaviour where T : GuiWindow<T>
 {
     public static T instance { get; private set; }
-    [NonSerialized] protected bool m_visible;
     protected virtual void Awake() => instance = (T)this;
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
-    protected static bool Visible() => instance && instance.m_visible;
+    protected static bool Visible() => instance && instance.isActiveAndEnabled;
 }
 
 public class InventoryGui : GuiWindow<InventoryGui>
@@ -837,5 +779,5 @@ public class StoreGui : GuiWindow<StoreGui> { public static bool IsVisible() => 
 public class Menu : GuiWindow<Menu> { public static bool IsVisible() => Visible(); }
 public class TextInput : GuiWindow<TextInput> { public static bool IsVisible() => Visible(); }
 public class Console : GuiWindow<Console> { public static bool IsVisible() => Visible(); }
-public class TextViewer : GuiWindow<TextViewer> { public bool IsVisible() => m_visible; }
-public class Chat : GuiWindow<Chat> { public bool HasFocus() => m_visible; }
+public class TextViewer : GuiWindow<TextViewer> { public bool IsVisible() => isActiveAndEnabled; }
+public class Chat : GuiWindow<Chat> { public bool HasFocus() => isActiveAndEnabled; }

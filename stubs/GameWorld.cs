@@ -65,7 +65,6 @@ public class ZPackage
     public void Write(byte v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
-    public void Write(ZPackage v) => Write(v.GetArray());
     public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
 
@@ -82,7 +81,6 @@ public class ZPackage
         if (count < 0 || count > Size() - GetPos()) throw new EndOfStreamException("Byte array runs past the package end.");
         return m_reader.ReadBytes(count);
     }
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public ZDOID ReadZDOID() { long user = ReadLong(); return new ZDOID(user, ReadUInt()); }
     public Vector3 ReadVector3() { float x = ReadSingle(), y = ReadSingle(); return new Vector3(x, y, ReadSingle()); }
 
@@ -121,7 +119,6 @@ public partial class ZDO
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) { m_position = position; DataRevision++; }
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) { m_prefab = prefab; DataRevision++; }
 
     private T Get<T>(int key, T fallback) => m_data.TryGetValue(key, out var value) && value is T typed ? typed : fallback;
     private void SetValue(int key, object value)
@@ -132,16 +129,12 @@ public partial class ZDO
     public int GetInt(int key, int fallback = 0) => Get(key, fallback);
     public long GetLong(int key, long fallback = 0L) => Get(key, fallback);
     public long GetLong(string key, long fallback = 0L) => Get(key.GetStableHashCode(), fallback);
-    public float GetFloat(int key, float fallback = 0f) => Get(key, fallback);
     public bool GetBool(int key, bool fallback = false) => Get(key, fallback);
-    public string GetString(int key, string fallback = "") => Get(key, fallback);
     public byte[] GetByteArray(int key, byte[] fallback = null) => Get(key, fallback);
     public void Set(int key, int value) => SetValue(key, value);
     public void Set(int key, long value) => SetValue(key, value);
     public void Set(string key, long value) => SetValue(key.GetStableHashCode(), value);
-    public void Set(int key, float value) => SetValue(key, value);
     public void Set(int key, bool value) => SetValue(key, value);
-    public void Set(int key, string value) => SetValue(key, value);
     public void Set(int key, byte[] value) => SetValue(key, value);
 
     // Saved form: id, prefab, position, owner, revisions, then each value with a type tag.
@@ -155,9 +148,7 @@ public partial class ZDO
             {
                 case int i: pkg.Write((byte)0); pkg.Write(i); break;
                 case long l: pkg.Write((byte)1); pkg.Write(l); break;
-                case float f: pkg.Write((byte)2); pkg.Write(f); break;
                 case bool b: pkg.Write((byte)3); pkg.Write(b); break;
-                case string s: pkg.Write((byte)4); pkg.Write(s); break;
                 case byte[] a: pkg.Write((byte)5); pkg.Write(a); break;
             }
         }
@@ -173,9 +164,7 @@ public partial class ZDO
             {
                 case 0: zdo.m_data[key] = pkg.ReadInt(); break;
                 case 1: zdo.m_data[key] = pkg.ReadLong(); break;
-                case 2: zdo.m_data[key] = pkg.ReadSingle(); break;
                 case 3: zdo.m_data[key] = pkg.ReadBool(); break;
-                case 4: zdo.m_data[key] = pkg.ReadString(); break;
                 case 5: zdo.m_data[key] = pkg.ReadByteArray(); break;
                 default: throw new InvalidDataException("Unknown ZDO value type.");
             }
@@ -298,7 +287,8 @@ public class ZNetView : MonoBehaviour
     // Valid while its ZDO is still registered.
     public bool IsValid() => m_zdo != null && ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_zdo.m_uid) == m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.GetUID()); }
+    // The ZDO behind the component's network view, or null without a valid one.
+    internal static ZDO ZdoOf(Component c) { var view = c.GetComponent<ZNetView>(); return view && view.IsValid() ? view.m_zdo : null; }
     public void SetZDO(ZDO zdo)
     {
         m_zdo = zdo;
@@ -355,8 +345,7 @@ public class PlayerProfile
     public void LoadPlayerData(Player player)
     {
         if (m_playerData == null) return;
-        var view = player.GetComponent<ZNetView>();
-        if (m_playerID != 0 && view && view.IsValid()) view.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
+        if (m_playerID != 0) ZNetView.ZdoOf(player)?.Set(ZDOVars.s_playerID, m_playerID);
         player.Load(new ZPackage(m_playerData));
     }
     public bool Save()
@@ -420,7 +409,6 @@ public class ZoneSystem : MonoBehaviour
 
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public AssetRef m_prefab = new AssetRef(null);
     }
     public struct LocationInstance
@@ -438,7 +426,6 @@ public class ZoneSystem : MonoBehaviour
         public AssetRef(GameObject source) { m_source = source; }
         public bool IsValid => m_source;
         public string Name => m_source ? m_source.name : "";
-        public bool IsLoaded => m_loads > 0;
         public void Load() { if (!m_source) throw new InvalidOperationException("Invalid asset reference."); m_loads++; }
         public void Release() { if (m_loads > 0) m_loads--; }
         public GameObject Asset => m_loads > 0 ? m_source : null;
@@ -471,7 +458,7 @@ public class PrivateArea : MonoBehaviour
     private Piece m_piece;
     private void Awake() { m_piece = GetComponent<Piece>(); m_allAreas.Add(this); }
     private void OnDestroy() => m_allAreas.Remove(this);
-    private ZDO Data() { var view = GetComponent<ZNetView>(); return view && view.IsValid() ? view.GetZDO() : null; }
+    private ZDO Data() => ZNetView.ZdoOf(this);
 
     private bool IsEnabled() { var zdo = Data(); return zdo != null && zdo.GetBool(ZDOVars.s_enabled, false); }
     private bool IsInside(Vector3 point, float radius)
@@ -515,7 +502,7 @@ public class PrivateArea : MonoBehaviour
 
 public class TerrainModifier : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset }
+    public enum PaintType { Dirt, Paved }
 }
 
 public class TerrainOp : MonoBehaviour
@@ -540,7 +527,6 @@ public class Heightmap : MonoBehaviour
 {
     internal static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public static Color m_paintMaskDirt = new Color(1f, 0f, 0f, 1f);
-    public static Color m_paintMaskCultivated = new Color(0f, 1f, 0f, 1f);
     public static Color m_paintMaskPaved = new Color(0f, 0f, 1f, 1f);
     public static Color m_paintMaskNothing = new Color(0f, 0f, 0f, 1f);
     public int m_width = 64;
@@ -759,15 +745,16 @@ public class TerrainComp : MonoBehaviour
         }
     }
 
-    // Visits vertices within radius of center (a square of half-side radius when square).
-    private void ForEachVertex(Vector3 center, float radius, bool square, Action<int, int, int, float> visit)
+    // Visits vertices (paint mask cells when mask) within radius of center (a square of half-side radius when square).
+    private void ForEachVertex(Vector3 center, float radius, bool square, Action<int, int, int, float> visit, bool mask = false)
     {
-        m_hmap.WorldToVertex(center, out int cx, out int cy);
+        int cx, cy;
+        if (mask) m_hmap.WorldToVertexMask(center, out cx, out cy); else m_hmap.WorldToVertex(center, out cx, out cy);
         int reach = (int)Math.Ceiling(radius / m_hmap.m_scale), count = m_width + 1;
         for (int y = Math.Max(0, cy - reach); y <= Math.Min(m_width, cy + reach); y++)
             for (int x = Math.Max(0, cx - reach); x <= Math.Min(m_width, cx + reach); x++)
             {
-                var p = m_hmap.VertexToWorld(x, y); float dx = Math.Abs(p.x - center.x), dz = Math.Abs(p.z - center.z);
+                var p = mask ? m_hmap.VertexMaskToWorld(x, y) : m_hmap.VertexToWorld(x, y); float dx = Math.Abs(p.x - center.x), dz = Math.Abs(p.z - center.z);
                 float distance = square ? Math.Max(dx, dz) : MathF.Sqrt(dx * dx + dz * dz);
                 if (distance <= radius) visit(x, y, y * count + x, distance);
             }
@@ -799,23 +786,14 @@ public class TerrainComp : MonoBehaviour
         var center = worldPos + offset;
         if (settings.m_halfOffset) center += new Vector3(-.5f * m_hmap.m_scale, 0f, -.5f * m_hmap.m_scale);
         float radius = settings.m_paintRadius;
-        m_hmap.WorldToVertexMask(center, out int cx, out int cy);
-        int reach = (int)Math.Ceiling(radius / m_hmap.m_scale), count = m_width + 1;
-        for (int y = Math.Max(0, cy - reach); y <= Math.Min(m_width, cy + reach); y++)
-            for (int x = Math.Max(0, cx - reach); x <= Math.Min(m_width, cx + reach); x++)
-            {
-                var p = m_hmap.VertexMaskToWorld(x, y); float dx = p.x - center.x, dz = p.z - center.z;
-                float distance = MathF.Sqrt(dx * dx + dz * dz);
-                if (distance > radius) continue;
-                int i = y * count + x;
-                if (settings.m_paintType == TerrainModifier.PaintType.Reset) { m_modifiedPaint[i] = false; continue; }
-                var target = settings.m_paintType == TerrainModifier.PaintType.Dirt ? Heightmap.m_paintMaskDirt :
-                    settings.m_paintType == TerrainModifier.PaintType.Paved ? Heightmap.m_paintMaskPaved : Heightmap.m_paintMaskCultivated;
-                float t = Math.Clamp(settings.m_paintStrength * (settings.m_paintExp > 0f ? MathF.Pow(1f - distance / Math.Max(radius, 1e-4f), settings.m_paintExp) : 1f), 0f, 1f);
-                var now = m_modifiedPaint[i] ? m_paintMask[i] : m_hmap.GetBasePaint(x, y);
-                m_paintMask[i] = new Color(now.r + (target.r - now.r) * t, now.g + (target.g - now.g) * t, now.b + (target.b - now.b) * t, now.a);
-                m_modifiedPaint[i] = true;
-            }
+        var target = settings.m_paintType == TerrainModifier.PaintType.Dirt ? Heightmap.m_paintMaskDirt : Heightmap.m_paintMaskPaved;
+        ForEachVertex(center, radius, false, (x, y, i, distance) =>
+        {
+            float t = Math.Clamp(settings.m_paintStrength * (settings.m_paintExp > 0f ? MathF.Pow(1f - distance / Math.Max(radius, 1e-4f), settings.m_paintExp) : 1f), 0f, 1f);
+            var now = m_modifiedPaint[i] ? m_paintMask[i] : m_hmap.GetBasePaint(x, y);
+            m_paintMask[i] = new Color(now.r + (target.r - now.r) * t, now.g + (target.g - now.g) * t, now.b + (target.b - now.b) * t, now.a);
+            m_modifiedPaint[i] = true;
+        }, true);
     }
 
     // Writes the edits into the ZDO (bumping its data revision); pokeHeightmap also rebuilds the map.

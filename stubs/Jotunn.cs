@@ -24,18 +24,13 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Patch }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients; EnforceSameVersion = enforceSameVersion;
-        }
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 
@@ -80,7 +75,7 @@ namespace Jotunn.Entities
     {
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
-            Config = itemConfig ?? throw new ArgumentNullException(nameof(itemConfig));
+            if (itemConfig == null) throw new ArgumentNullException(nameof(itemConfig));
             var basePrefab = PrefabManager.Instance.GetPrefab(basePrefabName);
             if (!basePrefab) { System.Console.WriteLine($"[Warning:    Jotunn] CustomItem {name}: base prefab {basePrefabName} not found"); return; }
             ItemPrefab = Object.Instantiate(basePrefab, (Transform)null, false);
@@ -113,7 +108,6 @@ namespace Jotunn.Entities
             var prefab = string.IsNullOrEmpty(prefabName) ? null : PrefabManager.Instance.GetPrefab(prefabName);
             return prefab ? prefab.GetComponent<CraftingStation>() : null;
         }
-        public ItemConfig Config { get; }
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public CustomRecipe Recipe { get; }
@@ -170,16 +164,12 @@ namespace Jotunn.Managers
     {
         public static ItemManager Instance { get; } = new ItemManager();
         private static readonly FieldInfo NamedPrefabs = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-        private readonly List<CustomItem> items = new List<CustomItem>();
-        public IReadOnlyList<CustomItem> Items => items;
 
         // Registers the item's prefab (refusing an incomplete item or a taken name), adds it and its recipe to
         // the game's item database and to the scene's prefab table (by name hash) when those exist.
         public bool AddItem(CustomItem item)
         {
             if (item == null || !item.ItemPrefab || !item.ItemDrop || !PrefabManager.Instance.AddPrefab(item.ItemPrefab)) return false;
-            items.RemoveAll(i => !i.ItemPrefab);
-            items.Add(item);
             if (ZNetScene.instance && NamedPrefabs?.GetValue(ZNetScene.instance) is Dictionary<int, GameObject> named)
                 named[item.ItemPrefab.name.GetStableHashCode()] = item.ItemPrefab;
             if (ObjectDB.instance)

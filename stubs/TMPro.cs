@@ -9,9 +9,7 @@ namespace TMPro
     [Flags]
     public enum TextAlignmentOptions
     {
-        Left = 1, Center = 2, Right = 4, Justified = 8,
-        Top = 0x100, Middle = 0x200, Bottom = 0x400,
-        TopLeft = Top | Left, Midline = Middle | Center
+        Left = 1, Top = 0x100, TopLeft = Top | Left
     }
 
     // A text label; its object always carries a RectTransform.
@@ -19,8 +17,6 @@ namespace TMPro
     {
         public string text = "";
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public Color color = Color.white;
-        public float fontSize = 36f;
         internal override bool UsesRectTransform => true;
         public RectTransform rectTransform => (RectTransform)transform;
     }

@@ -3,7 +3,7 @@
 // plug-in's calls.
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null, Direct3D11, Direct3D12, OpenGLCore, Vulkan, Metal }
+    public enum GraphicsDeviceType { Null, Vulkan }
 }
 
 namespace UnityEngine
@@ -20,10 +20,9 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
-    public class Rigidbody : Component { public float mass = 1f; public bool isKinematic; public Vector3 velocity; }
+    public class Rigidbody : Component { }
 
     // Registers itself with Physics. The base shape is a box (center/size in local space); a subclass
     // (e.g. terrain) overrides Raycast with its own shape.
@@ -35,16 +34,7 @@ namespace UnityEngine
         public Collider() { Physics.colliders.Add(this); }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
-        public Bounds bounds
-        {
-            get
-            {
-                var b = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(center + Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
+        public Bounds bounds => Bounds.Enclosing(Bounds.Corners(transform, center, size * 0.5f), default);
 
         public virtual bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -142,7 +132,7 @@ namespace UnityEngine
         }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
@@ -153,9 +143,8 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         private static Texture2D white;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; format = textureFormat; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
         public static Texture2D whiteTexture => white ? white : (white = new Texture2D(4, 4) { name = "UnityWhite" });
 
         // Only the PNG header is read (width and height from IHDR); anything else is refused.
@@ -210,19 +199,15 @@ namespace UnityEngine
         }
         public bool HasProperty(string name) => shader && shader.properties.Contains(name);
         public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class Mesh : Object { public Bounds bounds; }
 
-    public sealed class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public sealed class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component
     {
@@ -230,24 +215,11 @@ namespace UnityEngine
         public Material sharedMaterial;
 
         // World-space box around the mesh bounds (or the line points for a line renderer).
-        public Bounds bounds
-        {
-            get
-            {
-                var points = LocalPoints().ToList();
-                if (points.Count == 0) return new Bounds(transform.position, Vector3.zero);
-                var b = new Bounds(points[0], Vector3.zero);
-                foreach (var p in points) b.Encapsulate(p);
-                return b;
-            }
-        }
+        public Bounds bounds => Bounds.Enclosing(LocalPoints(), transform.position);
         internal virtual IEnumerable<Vector3> LocalPoints()
         {
             var mesh = GetComponent<MeshFilter>()?.sharedMesh;
-            if (!mesh) yield break;
-            var mb = mesh.bounds;
-            for (int i = 0; i < 8; i++)
-                yield return transform.TransformPoint(mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+            return mesh ? Bounds.Corners(transform, mesh.bounds.center, mesh.bounds.extents) : Enumerable.Empty<Vector3>();
         }
     }
 
@@ -260,14 +232,12 @@ namespace UnityEngine
         public float startWidth = 1f, endWidth = 1f;
         public bool loop, useWorldSpace = true;
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
-        public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
         public void SetPositions(Vector3[] newPositions) => Array.Copy(newPositions, positions, Math.Min(newPositions.Length, positions.Length));
         internal override IEnumerable<Vector3> LocalPoints() => useWorldSpace ? positions : positions.Select(transform.TransformPoint);
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point }
+    public enum LightShadows { None }
 
     public sealed class Light : Behaviour
     {

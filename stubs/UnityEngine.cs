@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public Object() { live.Add(this); }
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => id;
@@ -40,7 +39,6 @@ namespace UnityEngine
 
         // Takes effect at the end of the current frame (EngineHost.RunFrame).
         public static void Destroy(Object obj) { if (obj && !pending.Contains(obj)) pending.Add(obj); }
-        public static void DestroyImmediate(Object obj) => DestroyNow(obj);
         // There are no scenes to unload, so the flag only records the request.
         public static void DontDestroyOnLoad(Object target) { if (target is Component c) target = c.gameObject; if (target is GameObject g) g.keepOnLoad = true; }
 
@@ -84,14 +82,10 @@ namespace UnityEngine
         }
         internal void Retire() { destroyed = true; live.Remove(this); }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Instantiate(original, parent, true, position, rotation);
 
         private static T Instantiate<T>(T original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot) where T : Object
         {
@@ -190,16 +184,13 @@ namespace UnityEngine
         public bool activeSelf { get; internal set; } = true;
         public int layer;
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             transform = new Transform { go = this };
             components.Add(transform);
         }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -261,12 +252,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && c) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && c) return c; return null; }
         public T[] GetComponents<T>() => components.Where(c => c).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var list = new List<T>(); Collect(this, includeInactive, list); return list.ToArray(); }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
@@ -288,12 +276,9 @@ namespace UnityEngine
         public Transform transform => go?.transform;
         public override string name { get => go?.name; set { if (go != null) go.name = value; } }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
     }
 
@@ -307,7 +292,6 @@ namespace UnityEngine
         internal Transform() { }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
@@ -326,7 +310,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -343,7 +326,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             for (var t = newParent; t != null; t = t.parentTransform)
@@ -377,7 +359,6 @@ namespace UnityEngine
             }
             return current;
         }
-        public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
         public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
@@ -458,8 +439,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (var c in EngineHost.coroutines) if (c.owner == (object)this) c.done = true; }
 
         // Calls a message method (Awake, Update, OnDestroy, ...) declared on the behaviour's class or a
         // base class, public or not. Exceptions are logged, as the engine does.
@@ -484,7 +463,6 @@ namespace UnityEngine
         private static float lastFrame;
         public static float time => (float)clock.Elapsed.TotalSeconds;
         public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
         public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
         internal static void NextFrame() { frameCount++; var now = time; deltaTime = now - lastFrame; lastFrame = now; }
@@ -550,11 +528,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        None = 0,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127, UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
     }
