@@ -169,7 +169,7 @@ namespace WispShovel.Example
                 case "attack":
                     var anim = Player.GetZAnim().m_triggers;
                     int before = anim.Count; float stamina = Player.m_stamina;
-                    var hand = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped);
+                    var hand = Hand();
                     var settled = Settlement(hand); attackedAt = Time.time;
                     ZInput.SetButton("Attack", true); RunFrames(1); ZInput.SetButton("Attack", false);
                     if (anim.Count > before) report = settled;
@@ -191,7 +191,7 @@ namespace WispShovel.Example
                     var display = World.Stand.m_displayPoint.GetChild(World.Stand.m_displayPoint.childCount - 1);
                     o.Append("item stand shows " + f[1] + ": " + display.GetComponents<WispStandOrientation>().Length + " alignment marker(s), visual at " + (display.Find("visual") ?? display).position);
                     break;
-                case "wait": Wait(float.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture)); o.Append("waited " + f[1] + " s"); break;
+                case "wait": Wait(Num(f[1])); o.Append("waited " + f[1] + " s"); break;
                 case "show": Show(f.Length > 1 ? f[1] : "state", o); break;
                 default: if (!ShovelCommand(f, o) && !NetCommand(f, o)) throw new ArgumentException("unknown command"); break;
             }
@@ -229,7 +229,7 @@ namespace WispShovel.Example
             else
             {
                 var items = Player.GetInventory().GetAllItems();
-                o.Append("inventory: " + string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name +
+                o.Append("inventory: " + string.Join(", ", items.Select(i => i.m_dropPrefab.name +
                     (i.m_shared.m_maxStackSize > 1 ? " " + i.m_stack : $" q{i.m_quality} {i.m_durability:0}/{i.GetMaxDurability():0}") + (i.m_equipped ? " (equipped)" : "")).DefaultIfEmpty("empty")));
                 var clearers = Resources.FindObjectsOfTypeAll<Demister>().Where(d => d.name == "WispShovelMistClear").ToList();
                 o.Append($"\nmist clearing: {(shovel.transform.Find("attach/WispShovelMistClear").gameObject.activeSelf ? "on" : "off")} ({clearers.Count(d => d.gameObject.activeSelf)} of {clearers.Count} clearers active)");

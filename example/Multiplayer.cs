@@ -23,25 +23,25 @@ namespace WispShovel.Example
                         p.m_playerName + (p.m_characterID.IsNone() ? "" : " (player " + ZDOMan.instance.GetZDO(p.m_characterID).GetLong(ZDOVars.s_playerID) + ")")).DefaultIfEmpty("none")));
                     break;
                 case "goto":
-                    float x = Float(f[1]), z = Float(f[2]);
+                    float x = Num(f[1]), z = Num(f[2]);
                     Player.transform.position = new Vector3(x, World.GroundAt(x, z), z);
                     if (GameCamera.instance) GameCamera.instance.transform.position = Player.GetEyePoint();
                     o.Append($"player at {x:0.#} {z:0.#}");
                     break;
-                case "owner": o.Append(Owner(Float(f[1]), Float(f[2]))); break;
+                case "owner": o.Append(Owner(Num(f[1]), Num(f[2]))); break;
                 case "waitfor":
                     // Runs frames until the condition holds (at most 60 seconds).
                     Func<bool> done = f[1] switch
                     {
                         "peer" => () => ZNet.instance.GetPeers().Count(p => !p.m_characterID.IsNone()) >= (f.Length > 2 ? int.Parse(f[2]) : 1),
-                        "owner" => () => Terrain(Float(f[2]), Float(f[3]))?.IsOwner() == true,
+                        "owner" => () => Terrain(Num(f[2]), Num(f[3]))?.IsOwner() == true,
                         "settled" => () => !Player.GetInventory().GetAllItems().Any(i => i.m_customData.ContainsKey(PendingTerrainSettlement.Key)),
                         _ => throw new ArgumentException("waitfor peer [n] | owner x z | settled"),
                     };
                     var start = Time.unscaledTime;
                     while (!done() && Time.unscaledTime - start < 60f) RunFrames(1);
                     o.Append((done() ? "" : "timed out: ") + string.Join(" ", f.Skip(1)) + $" after {Time.unscaledTime - start:0.0} s");
-                    if (f[1] == "owner") o.Append("\n" + Owner(Float(f[2]), Float(f[3])));
+                    if (f[1] == "owner") o.Append("\n" + Owner(Num(f[2]), Num(f[3])));
                     break;
                 case "get":
                     o.Append(string.Join("; ", f.Skip(1).Select(k => k + " = " + Setting(k).GetSerializedValue())));
@@ -52,17 +52,15 @@ namespace WispShovel.Example
                     break;
                 case "freeze":
                     // The game hangs without running frames (as a busy server does); messages wait meanwhile.
-                    System.Threading.Thread.Sleep((int)(Float(f[1]) * 1000f));
+                    System.Threading.Thread.Sleep((int)(Num(f[1]) * 1000f));
                     o.Append("froze " + f[1] + " s");
                     break;
-                case "saved": o.Append(Saved(Float(f[1]), Float(f[2]))); break;
+                case "saved": o.Append(Saved(Num(f[1]), Num(f[2]))); break;
                 case "journal": o.Append(Journal()); break;
                 default: return false;
             }
             return true;
         }
-
-        private static float Float(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
         // The terrain ZDO of the zone at x z (its compiler, once this process has it).
         private static ZDO Terrain(float x, float z)

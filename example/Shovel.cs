@@ -112,7 +112,7 @@ namespace WispShovel.Example
             if (tool == null || tool.m_shared.m_name != ShovelItemFactory.NameToken) return null;
             int stone = Stone(), dropped = Dropped(); float durability = tool.m_durability; string ground = Ground(aimX, aimZ);
             return () => $"\n  ground {ground} -> {Ground(aimX, aimZ)}; durability {durability:0} -> {tool.m_durability:0}; stone {stone} -> {Stone()}" +
-                (Dropped() > dropped ? $"; {Dropped() - dropped} stone dropped" : "") + (Pending(tool) is { } p ? $"; pending {p.Mode} ({Answered(p)}, {p.ReservedStone} stone)" : "");
+                (Dropped() > dropped ? $"; {Dropped() - dropped} stone dropped" : "") + (Pending(tool) != null ? "; " + PendingLine(tool) : "");
         }
 
         // Height and paint of the terrain at x z.
@@ -150,8 +150,9 @@ namespace WispShovel.Example
             return "preview " + (line.startColor == Color.green ? "green" : line.startColor == Color.red ? "red" : "other") + $" ({line.positionCount} points, within {off:0.00} m of the ground)";
         }
 
-        // A record without an answer reads back as Indeterminate.
-        private static string Answered(PendingTerrainSettlement p) => p.Result is null or TerrainReply.Indeterminate ? "no answer" : p.Result.ToString();
+        // The tool's pending record; one without an answer reads back as Indeterminate.
+        private static string PendingLine(ItemDrop.ItemData tool) => Pending(tool) is { } p
+            ? $"pending {p.Mode} ({(p.Result is null or TerrainReply.Indeterminate ? "no answer" : p.Result.ToString())}, {p.ReservedStone} stone)" : "nothing pending";
 
         private void ShowTool(StringBuilder o)
         {
@@ -159,7 +160,7 @@ namespace WispShovel.Example
             var build = Player.GetBuildTool();
             o.Append("tool: " + ToolLine());
             o.Append("\nhand: " + (tool == null ? "empty" : Name(tool) + $" {tool.m_durability:0}/{tool.GetMaxDurability():0}") + $"; stone {Stone()}; stamina {Player.m_stamina:0}; " +
-                (Pending(tool) is { } p ? $"pending {p.Mode} ({Answered(p)}, {p.ReservedStone} stone)" : "nothing pending"));
+                PendingLine(tool));
             o.Append("\nmenu: " + (build == null ? "none" : $"{build.GetAvailablePieces().Count} of {build.m_pieces.Count} offered, selected " +
                 (build.GetSelectedPiece() is { } s && s ? Text(s.m_name) : "none") + "; " + GhostLine()) + $"; camera distance {GameCamera.instance.m_distance:0.0}");
             o.Append("\nhint: " + Hint() + "\n" + PreviewLine() + $"\ndropped: {Dropped()} stone");
