@@ -329,8 +329,8 @@ namespace WispShovel.Valheim
 
         private bool Checkpoint(Player player)
         {
-            if (config != null)
-                return true;
+            if (config == null)
+                return false;
             // Session flag 1 is passed straight to SaveSystem; while it is set no save is
             // attempted and the checkpoint reports failure.
             if (!player || !Game.instance || SaveSystem.HasSessionFlag((SaveSystemSessionFlags)1))

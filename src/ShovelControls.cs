@@ -187,7 +187,7 @@ namespace WispShovel.Valheim
                 RectTransform rect = controlHints.rectTransform;
                 rect.anchoredPosition += new Vector2(535, -120);
                 rect.sizeDelta = new Vector2(300, 160);
-                controlHints.alignment = TextAlignmentOptions.Top | TextAlignmentOptions.Left;
+                controlHints.alignment = TextAlignmentOptions.TopLeft;
             }
             controlHints.gameObject.SetActive(true);
             controlHints.text = TranslationFiles.Text("wispshovel_shape") + ": <color=yellow>" + Shortcut(config.ShapeKey.Value) + "</color>\n" +

@@ -82,10 +82,13 @@ namespace WispShovel.Valheim
             }
             catch
             {
-                // Dispose never runs when the constructor throws, so the patch, icon texture and
+                // Dispose never runs when the constructor throws, so the patch, icons, textures and
                 // bundle are released here. Unload(true) also destroys every object loaded from
                 // the bundle.
                 harmony.UnpatchSelf();
+                if (Icon) UnityEngine.Object.Destroy(Icon);
+                if (DigIcon) UnityEngine.Object.Destroy(DigIcon);
+                foreach (var texture in textures) if (texture) UnityEngine.Object.Destroy(texture);
                 if (iconTexture) UnityEngine.Object.Destroy(iconTexture);
                 bundle.Unload(true);
                 throw;

@@ -2,14 +2,12 @@
 // the plug-in's calls.
 namespace TMPro
 {
-    using System;
     using UnityEngine;
 
-    // Horizontal and vertical parts are separate bits, so Top | Left combines them.
-    [Flags]
+    // The one alignment the plug-in sets.
     public enum TextAlignmentOptions
     {
-        Left = 1, Top = 0x100, TopLeft = Top | Left
+        TopLeft
     }
 
     // A text label; its object always carries a RectTransform.

@@ -163,6 +163,8 @@ public sealed class SinglePlayerTests : IDisposable {
         Assert.Equal((1, 199f), (Stone, Tool.m_durability));
         Assert.EndsWith("message: Make room for stone", Run("attack; give RoundLog 1550"));
         Assert.Equal((0, 199f), (Stone, Tool.m_durability));
+        // The record is checkpointed into the character file at once, not only when the game quits.
+        Assert.Contains(PendingTerrainSettlement.Key, System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(dir, "characters", "player.fch"))));
         Assert.EndsWith("message: Waiting for the previous action to finish", Run("attack"));
         Start();
         Assert.Contains("pending Road (Unchanged, 1 stone)", Run("show tool"));
@@ -189,6 +191,14 @@ public sealed class SinglePlayerTests : IDisposable {
         host.Player.m_stamina = 9f;
         Assert.EndsWith("message: Not enough stamina", Run("attack"));
         Assert.Equal(200f, Tool.m_durability);
+        // A character that cannot be saved sends nothing: the record stays on the tool without an answer.
+        host.Player.m_stamina = 100f;
+        SaveSystem.SetSessionFlag(SaveSystemSessionFlags.SavingDisabled, true);
+        try { ZInput.SetButton("Attack", true); host.RunFrames(1); ZInput.SetButton("Attack", false); }
+        finally { SaveSystem.SetSessionFlag(SaveSystemSessionFlags.SavingDisabled, false); }
+        Assert.Equal("Could not save the character", MessageHud.instance.m_messages.Last().Value);
+        Assert.True(PendingTerrainSettlement.TryRead(Tool, out var pending));
+        Assert.Equal(TerrainReply.Indeterminate, pending.Result);
     }
 
     [Fact]
