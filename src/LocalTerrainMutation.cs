@@ -228,8 +228,8 @@ namespace WispShovel.Valheim
                         if (mode == ToolMode.Level) LevelTerrain.Invoke(chunk.Compiler, new object[] { center, extent + chunk.Map.m_scale, true });
                         else
                         {
-                            // Dig always uses a fixed -0.5; magnitude applies only to raise.
-                            float delta = mode == ToolMode.Dig ? -0.5f : magnitude;
+                            // Dig always uses the fixed DigDepth, 0.5 down; magnitude applies only to raise.
+                            float delta = mode == ToolMode.Dig ? -(float)ToolState.DigDepth : magnitude;
                             RaiseTerrain.Invoke(chunk.Compiler, new object[] { center, extent + chunk.Map.m_scale, delta,
                                 true, 0f });
                         }

@@ -118,7 +118,7 @@ namespace WispShovel.Valheim
             // Half the digs give nothing; the others give 1 or 2 stones, since Range's upper bound
             // is exclusive for ints.
             int reward = mode == ToolMode.Dig && config.EnableStoneDrops.Value ? (UnityEngine.Random.value < 0.5f ? 0 : UnityEngine.Random.Range(1, 3)) : 0;
-            float durabilityCost = mode == ToolMode.Dig ? 1f : mode == ToolMode.Level ? 1f : mode == ToolMode.Raise ? 1f : 1f;
+            float durabilityCost = mode == ToolMode.Dig ? ShovelConfig.DigCost : mode == ToolMode.Level ? ShovelConfig.LevelCost : mode == ToolMode.Raise ? ShovelConfig.RaiseCost : ShovelConfig.RoadCost;
             float thickness = mode == ToolMode.Raise ? (float)controls.State.RaiseHeight : 0.5f;
             Guid id = Guid.NewGuid();
             TerrainRequest request;

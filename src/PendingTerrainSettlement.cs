@@ -40,13 +40,13 @@ namespace WispShovel.Valheim
 
         internal void Write(ItemDrop.ItemData item)
         {
-            // Ten pipe-separated fields in invariant culture; a null Result is written as byte 4,
+            // Ten pipe-separated fields in invariant culture; a null Result is written as Indeterminate,
             // and "R" keeps the float exact across reloads.
             item.m_customData[Key] = string.Join("|", new[] {
                 "1", Id.ToString("N"),
                 World.ToString(CultureInfo.InvariantCulture), ((int)Mode).ToString(CultureInfo.InvariantCulture),
                 ReservedStone.ToString(CultureInfo.InvariantCulture), StoneReward.ToString(CultureInfo.InvariantCulture),
-                DurabilityCost.ToString("R", CultureInfo.InvariantCulture), ((byte)(Result ?? (TerrainReply)4)).ToString(CultureInfo.InvariantCulture),
+                DurabilityCost.ToString("R", CultureInfo.InvariantCulture), ((byte)(Result ?? TerrainReply.Indeterminate)).ToString(CultureInfo.InvariantCulture),
                 DurabilityApplied ? "1" : "0", Convert.ToBase64String(RequestBytes)
             });
         }

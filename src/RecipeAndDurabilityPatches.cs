@@ -94,7 +94,7 @@ namespace WispShovel.Valheim
         {
             // Items are matched by shared name token, so every quality of the shovel maps to
             // Durability[quality - 1]; level 3 gives 600.
-            if (settings == null || __0 < 1 || __0 > 4 || __instance.m_shared == null || __instance.m_shared.m_name != "$item_wispshovel") return true;
+            if (settings == null || __0 < 1 || __0 > 4 || __instance.m_shared == null || __instance.m_shared.m_name != ShovelItemFactory.NameToken) return true;
             __result = settings.Durability[__0 - 1];
             return false;
         }

@@ -24,7 +24,7 @@ namespace WispShovel.Valheim
         private static bool Prefix(Humanoid __instance, ref bool __result)
         {
             ItemDrop.ItemData equipped = RightItem.GetValue(__instance) as ItemDrop.ItemData;
-            if (equipped?.m_shared == null || equipped.m_shared.m_name != "$item_wispshovel") return true;
+            if (equipped?.m_shared == null || equipped.m_shared.m_name != ShovelItemFactory.NameToken) return true;
             // Returning false skips the game's StartAttack and reports the attack as not started.
             __result = false;
             return false;

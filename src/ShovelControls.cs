@@ -20,7 +20,7 @@ namespace WispShovel.Valheim
         private Harmony harmony;
         private TMP_Text controlHints;
 
-        public ToolState State { get; private set; } = new ToolState(2, 4, 2, 5, 8, 60 / 100d);
+        public ToolState State { get; private set; } = new ToolState(2, 4, 2, 5, 8, 0.6);
         public bool IsControllable => CanControl() && !Hud.IsPieceSelectionVisible();
         public bool PreviewEnabled => config != null && config.EnableAreaPreview.Value;
 

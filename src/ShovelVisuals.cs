@@ -103,7 +103,7 @@ namespace WispShovel.Valheim
             }
             // The prefab is changed in place, so the name check keeps this away from the vanilla
             // hoe it was cloned from.
-            if (shovelPrefab.name != "WispShovel")
+            if (shovelPrefab.name != ShovelItemFactory.PrefabName)
             {
                 throw new ArgumentException("Only the WispShovel clone can be modified.", "shovelPrefab");
             }
@@ -123,7 +123,7 @@ namespace WispShovel.Valheim
             }
 
             var source = bundle.LoadAsset<GameObject>("Assets/WispShovel/WispShovelVisual.prefab");
-            if (!source || source.name == "WispShovel")
+            if (!source || source.name == ShovelItemFactory.PrefabName)
             {
                 throw new InvalidOperationException("Missing visual prefab or its name collides with the item prefab.");
             }
@@ -341,7 +341,7 @@ namespace WispShovel.Valheim
         {
             // __0 is the first argument of SetVisualItem; only displays of the WispShovel item are
             // changed.
-            if (__0 != "WispShovel".GetStableHashCode())
+            if (__0 != ShovelItemFactory.PrefabName.GetStableHashCode())
             {
                 return;
             }
