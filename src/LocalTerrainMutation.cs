@@ -224,7 +224,7 @@ namespace WispShovel.Valheim
                         // reset after the circular brush runs.
                         chunk.LevelBefore = (float[])chunk.Level.Clone();
                         chunk.SmoothBefore = (float[])chunk.Smooth.Clone();
-                        chunk.HeightBefore = (bool[])chunk.ModifiedHeight.Clone();
+                        chunk.ModifiedHeightBefore = (bool[])chunk.ModifiedHeight.Clone();
                         if (mode == ToolMode.Level) LevelTerrain.Invoke(chunk.Compiler, new object[] { center, extent + chunk.Map.m_scale, true });
                         else
                         {
@@ -242,7 +242,7 @@ namespace WispShovel.Valheim
                                 {
                                     var index = y * count + x;
                                     chunk.Level[index] = chunk.LevelBefore[index]; chunk.Smooth[index] = chunk.SmoothBefore[index];
-                                    chunk.ModifiedHeight[index] = chunk.HeightBefore[index];
+                                    chunk.ModifiedHeight[index] = chunk.ModifiedHeightBefore[index];
                                 }
                             }
                     }
@@ -288,11 +288,11 @@ namespace WispShovel.Valheim
                 {
                     foreach (var chunk in chunks)
                     {
-                        if (!paintMode && chunk.LevelBefore != null && chunk.SmoothBefore != null && chunk.HeightBefore != null)
+                        if (!paintMode && chunk.LevelBefore != null && chunk.SmoothBefore != null && chunk.ModifiedHeightBefore != null)
                         {
                             Array.Copy(chunk.LevelBefore, chunk.Level, chunk.Level.Length);
                             Array.Copy(chunk.SmoothBefore, chunk.Smooth, chunk.Smooth.Length);
-                            Array.Copy(chunk.HeightBefore, chunk.ModifiedHeight, chunk.ModifiedHeight.Length);
+                            Array.Copy(chunk.ModifiedHeightBefore, chunk.ModifiedHeight, chunk.ModifiedHeight.Length);
                         }
                         else if (paintMode && chunk.PaintBefore != null && chunk.PaintModifiedBefore != null)
                         {
@@ -348,7 +348,7 @@ namespace WispShovel.Valheim
             public Heightmap Map;
             public TerrainComp Compiler;
             public float[] Level, Smooth, LevelBefore, SmoothBefore;
-            public bool[] ModifiedHeight, HeightBefore;
+            public bool[] ModifiedHeight, ModifiedHeightBefore;
             public Color[] Paint, PaintBefore;
             public bool[] ModifiedPaint, PaintModifiedBefore;
             public readonly List<Sample> Samples = new List<Sample>();

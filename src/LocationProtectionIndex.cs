@@ -108,10 +108,10 @@ namespace WispShovel.Valheim
                 float deltaZ = center.z - location.z;
                 // Circles overlap when the distance between centres is below the sum of radii; for
                 // radius 20 and area 5, anything closer than 25 is refused.
-                float protected_radius = radius + areaRadius;
+                float protectedRadius = radius + areaRadius;
                 // Squared distances skip a square root; the comparison is strict, so touching
                 // circles are allowed.
-                if ((deltaX * deltaX) + (deltaZ * deltaZ) < protected_radius * protected_radius)
+                if ((deltaX * deltaX) + (deltaZ * deltaZ) < protectedRadius * protectedRadius)
                     return false;
             }
             return true;

@@ -104,7 +104,7 @@ namespace WispShovel.Valheim
                 return;
             }
 
-            var durability = (ItemDrop.ItemData)RightItem.GetValue(player);
+            var tool = (ItemDrop.ItemData)RightItem.GetValue(player);
             ToolMode mode = controls.State.Mode;
 
             // Without the alternate-place button, Level targets the player's own ground height
@@ -119,10 +119,10 @@ namespace WispShovel.Valheim
             // is exclusive for ints.
             int reward = mode == ToolMode.Dig && config.EnableStoneDrops.Value ? (UnityEngine.Random.value < 0.5f ? 0 : UnityEngine.Random.Range(1, 3)) : 0;
             float durabilityCost = mode == ToolMode.Dig ? ShovelConfig.DigCost : mode == ToolMode.Level ? ShovelConfig.LevelCost : mode == ToolMode.Raise ? ShovelConfig.RaiseCost : ShovelConfig.RoadCost;
-            float thickness = mode == ToolMode.Raise ? (float)controls.State.RaiseHeight : 0.5f;
+            float magnitude = mode == ToolMode.Raise ? (float)controls.State.RaiseHeight : 0.5f;
             Guid id = Guid.NewGuid();
             TerrainRequest request;
-            try { request = TerrainRequest.Create(id, player.GetZDOID(), center, new Vector3((float)area.ForwardX, 0f, (float)area.ForwardZ), controls.State, thickness, config.MaxSize.Value); }
+            try { request = TerrainRequest.Create(id, player.GetZDOID(), center, new Vector3((float)area.ForwardX, 0f, (float)area.ForwardZ), controls.State, magnitude, config.MaxSize.Value); }
             catch (ArgumentException error) { Debug.LogWarning("WispShovel: invalid area: " + error.Message); return; }
             long world = ZNet.instance.GetWorldUID();
             // Zero is rejected because a settlement with world 0 would fail its own constructor.
@@ -146,30 +146,30 @@ namespace WispShovel.Valheim
             var pending = new PendingTerrainSettlement(id, world, mode, stoneCost, reward, durabilityCost, request.Write().GetArray());
             // The pending record is written onto the tool before saving and sending, so a crash
             // after send can still be settled on reload.
-            pending.Write(durability);
+            pending.Write(tool);
             if (!Checkpoint(player))
             {
                 // On a failed save or send, the outcome is marked Indeterminate, which Settle
                 // ignores, so the record stays on the tool and the reserved stone stays taken.
                 pending.Result = TerrainReply.Indeterminate;
-                pending.Write(durability);
-                Settle(player, durability, pending);
+                pending.Write(tool);
+                Settle(player, tool, pending);
                 Message(player, "wispshovel_save_error");
                 return;
             }
             if (!network.Send(request))
             {
                 pending.Result = TerrainReply.Indeterminate;
-                pending.Write(durability);
-                Settle(player, durability, pending);
+                pending.Write(tool);
+                Settle(player, tool, pending);
                 return;
             }
             // Stamina, animation and effects are applied only after the request was handed to the
             // network.
             nextAction = Time.time + ActionDelay;
             player.FaceLookDirection();
-            player.GetZAnim().SetTrigger(durability.m_shared.m_attack.m_attackAnimation);
-            player.UseStamina(BuildStamina(player, durability));
+            player.GetZAnim().SetTrigger(tool.m_shared.m_attack.m_attackAnimation);
+            player.UseStamina(BuildStamina(player, tool));
             EffectList effects = ShovelItemFactory.GetActionEffects(mode);
             if (effects != null) effects.Create(center, Quaternion.identity, null, 1f, -1, player.GetZDOID());
         }

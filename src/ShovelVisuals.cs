@@ -390,10 +390,10 @@ namespace WispShovel.Valheim
             Quaternion directionRotation = Quaternion.FromToRotation(coreCenter - bladeCenter, up);
             visual.rotation = directionRotation * visual.rotation;
             bladeDirection = Vector3.ProjectOnPlane(directionRotation * bladeDirection, up);
-            Vector3 stationForward = Vector3.ProjectOnPlane(__instance.transform.forward, up);
-            if (bladeDirection.sqrMagnitude > 0.0001f && stationForward.sqrMagnitude > 0.0001f)
+            Vector3 standForward = Vector3.ProjectOnPlane(__instance.transform.forward, up);
+            if (bladeDirection.sqrMagnitude > 0.0001f && standForward.sqrMagnitude > 0.0001f)
             {
-                visual.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(bladeDirection, stationForward, up), up) * visual.rotation;
+                visual.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(bladeDirection, standForward, up), up) * visual.rotation;
             }
 
             // Center the midpoint of the blade and core on the stand's display point.

@@ -232,13 +232,13 @@ namespace WispShovel.Valheim
             if (sender == 0) return false;
             world = ZNet.instance.GetWorldUID(); if (world == 0) return false;
             byte[] digest;
-            byte[] minimized = (byte[])payload.Clone();
+            byte[] withoutActor = (byte[])payload.Clone();
             // The 12 bytes from offset 20 are where Retry writes the actor, so they are cleared
             // before hashing. A retry sent with a fresh actor ZDOID then yields the same digest
             // and is matched to the earlier journal entry instead of counting as a conflict.
-            Array.Clear(minimized, 20, 12);
+            Array.Clear(withoutActor, 20, 12);
             using (SHA256 sha = SHA256.Create())
-                digest = sha.ComputeHash(minimized);
+                digest = sha.ComputeHash(withoutActor);
             try
             {
                 EnsureJournal(world);

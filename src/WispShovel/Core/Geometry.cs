@@ -57,12 +57,12 @@ public readonly struct Area {
         // For a circle the radius is used, and for other shapes half the longer side. Examples:
         // radius 4 gives ceil(2.5) = 3 stones; an 8 m square gives ceil(4 - 1.5) = 3; radius 2
         // gives 1.
-        double equivalentDiameter = Shape == AreaShape.Circle
+        double equivalentRadius = Shape == AreaShape.Circle
             ? Radius
             : Math.Max(Width, Length) / 2d;
         // Rounding to 4 places first keeps float noise from adding a stone: 2.5000001 would
         // otherwise cost ceil(1.0000001) = 2 instead of 1. The result is never below 1.
-        return Math.Max(1, (int)Math.Ceiling(Math.Round(equivalentDiameter, 4) - 1.5d));
+        return Math.Max(1, (int)Math.Ceiling(Math.Round(equivalentRadius, 4) - 1.5d));
     }
 
     private static bool Finite(double v) => !double.IsNaN(v) && !double.IsInfinity(v);
