@@ -13,7 +13,7 @@ namespace WispShovel.Valheim
         /// Ready also requires a live ZoneSystem, so a world unload clears readiness without
         /// waiting for Dispose.
         /// </summary>
-        internal bool Ready { get { return ready && !disposed && (bool)ZoneSystem.instance; } }
+        internal bool Ready { get { return ready && !disposed && ZoneSystem.instance; } }
 
         internal IEnumerator Initialize()
         {

@@ -31,9 +31,9 @@ namespace WispShovel.Valheim
 
         internal void Initialize(ShovelControls input, AreaPreview areaPreview, ShovelConfig settings, TerrainNetwork channel, GameObject stone)
         {
-            if (!input || !areaPreview || !stone || settings == null || channel == null) throw new System.ArgumentNullException("Missing action dependency.");
+            if (!input || !areaPreview || !stone || settings == null || channel == null) throw new ArgumentNullException("Missing action dependency.");
             var itemDrop = stone.GetComponent<ItemDrop>();
-            if (!itemDrop || itemDrop.m_itemData == null || itemDrop.m_itemData.m_shared == null) throw new System.InvalidOperationException("Stone prefab is not an item.");
+            if (!itemDrop || itemDrop.m_itemData == null || itemDrop.m_itemData.m_shared == null) throw new InvalidOperationException("Stone prefab is not an item.");
             controls = input;
             preview = areaPreview;
             config = settings;
@@ -53,7 +53,7 @@ namespace WispShovel.Valheim
             if (!player.HaveStamina(BuildStamina(player, item))) return false;
             // A rectangle is checked through its circumscribed circle, half the diagonal; a 6 by 8
             // area gives radius 5.
-            float protectionRadius = area.Shape == AreaShape.Circle ? (float)area.Radius : (float)System.Math.Sqrt(area.Width * area.Width + area.Length * area.Length) / 2f;
+            float protectionRadius = area.Shape == AreaShape.Circle ? (float)area.Radius : (float)Math.Sqrt(area.Width * area.Width + area.Length * area.Length) / 2f;
             return protectionRadius > 0f && protectionRadius <= 32f && TerrainProtection.OutsideNoBuildLocations(center, protectionRadius) &&
                 PrivateArea.CheckAccess(center, protectionRadius, false, true) &&
                 player.GetInventory().CountItems(stoneName) >= StoneCost(controls.State.Mode, area, config);
@@ -238,7 +238,7 @@ namespace WispShovel.Valheim
         private void Settle(Player player, ItemDrop.ItemData item, PendingTerrainSettlement pending)
         {
             if (!stonePrefab || !pending.Result.HasValue || pending.Result.Value == TerrainReply.Indeterminate) return;
-            bool changed = Equals(pending.Result, TerrainReply.Changed);
+            bool changed = pending.Result == TerrainReply.Changed;
             // On Changed the dig reward is paid; on any other reply the reserved stone is
             // refunded.
             int amount = changed ? pending.StoneReward : pending.ReservedStone;

@@ -46,7 +46,7 @@ namespace WispShovel.Valheim
             // match the character the peer registered.
             if (sender == ZNet.GetUID())
             {
-                if (!Player.m_localPlayer || ((Character)Player.m_localPlayer).GetZDOID() != actorId)
+                if (!Player.m_localPlayer || Player.m_localPlayer.GetZDOID() != actorId)
                     return false;
             }
             else
@@ -70,11 +70,11 @@ namespace WispShovel.Valheim
         /// </summary>
         internal static bool CanModify(Player player, long playerId, Vector3 center, float radius)
         {
-            if (!player || ((Character)player).IsDead() || playerId == 0
+            if (!player || player.IsDead() || playerId == 0
                 || !Finite(center.x) || !Finite(center.y) || !Finite(center.z) || !Finite(radius) || radius <= 0f || radius > 32f)
                 return false;
             Vector3 eye = player.GetEyePoint();
-            if (playerId == 0 || !Finite(eye.x) || !Finite(eye.y) || !Finite(eye.z) || !Finite(player.m_maxPlaceDistance)
+            if (!Finite(eye.x) || !Finite(eye.y) || !Finite(eye.z) || !Finite(player.m_maxPlaceDistance)
                 || player.m_maxPlaceDistance <= 0f || Vector3.Distance(eye, center) >= player.m_maxPlaceDistance)
                 return false;
             // Checks an extra 64 units past the edit radius, e.g. radius 4 checks every zone

@@ -115,9 +115,8 @@ namespace WispShovel.Valheim
                 throw new InvalidOperationException("The cloned hoe does not contain attach/visual; refusing to register an incorrect model.");
             }
 
-            var vanilla = visual;
             // A second Apply would stack another model, light and mist clearer.
-            if (vanilla.Find("WispShovelModel"))
+            if (visual.Find("WispShovelModel"))
             {
                 throw new InvalidOperationException("The shovel visual was already installed.");
             }
@@ -131,7 +130,7 @@ namespace WispShovel.Valheim
             // Collected before the model is instantiated under this same transform, so the list
             // holds only the hoe's own renderers; gathering it later would make the loop below
             // hide the new model as well.
-            Renderer[] vanillaRenderers = vanilla.GetComponentsInChildren<Renderer>(true);
+            Renderer[] vanillaRenderers = visual.GetComponentsInChildren<Renderer>(true);
             Material bladeProperties = null;
             Material handleProperties = null;
             foreach (var renderer in vanillaRenderers)
@@ -144,7 +143,7 @@ namespace WispShovel.Valheim
             {
                 throw new InvalidOperationException("Vanilla hoe visual materials are unavailable.");
             }
-            var model = UnityEngine.Object.Instantiate(source, vanilla, false);
+            var model = UnityEngine.Object.Instantiate(source, visual, false);
             model.name = "WispShovelModel";
             model.transform.localPosition = new Vector3(0f, 0f, 0.53f);
             // The extra rotation is applied on the parent side of the source's own rotation. Scale
@@ -191,7 +190,7 @@ namespace WispShovel.Valheim
                 renderer.enabled = true;
                 renderer.gameObject.SetActive(true);
             }
-            vanilla.gameObject.SetActive(true);
+            visual.gameObject.SetActive(true);
             // The hoe renderers are only disabled; the visual object must stay active because the
             // new model is its child.
             foreach (var renderer in vanillaRenderers) renderer.enabled = false;

@@ -114,7 +114,7 @@ namespace WispShovel.Valheim
                 // Trailing bytes make the query invalid.
                 if (id==Guid.Empty || actor.IsNone() || incoming.GetPos()!=incoming.Size()) yield break;
             }
-            catch (Exception exception) when (exception is System.IO.IOException || exception is ArgumentException) { yield break; }
+            catch (Exception exception) when (exception is IOException || exception is ArgumentException) { yield break; }
             TerrainReply result=TerrainReply.Indeterminate;
             try { long world=ZNet.instance.GetWorldUID(); long playerId;
                 // A query is answered only for the identity that owns the operation. Anything

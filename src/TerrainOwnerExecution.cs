@@ -31,7 +31,7 @@ namespace WispShovel.Valheim {
             return true;
         }
 
-        private System.Collections.IEnumerator ReceiveOnClient(long sender, ZPackage package) {
+        private IEnumerator ReceiveOnClient(long sender, ZPackage package) {
             yield return null;
             if (disposed || !ZNet.instance || ZNet.instance.IsServer()) yield break;
             var serverPeer = ZNet.instance.GetServerPeer();
@@ -66,14 +66,14 @@ namespace WispShovel.Valheim {
                     outcome.Reply = changed ? outcome.Revisions.Count <= 64 ? TerrainReply.Changed : TerrainReply.Indeterminate : TerrainReply.Unchanged;
                 } catch (TerrainActionFailedException exception) {
                     // Only a restored terrain state may be reported as unchanged.
-                    UnityEngine.Debug.LogError("WispShovel: peer terrain change was rolled back: " + exception);
+                    Debug.LogError("WispShovel: peer terrain change was rolled back: " + exception);
                     outcome.Reply = TerrainReply.Unchanged;
                 }
-                catch (Exception exception) { UnityEngine.Debug.LogError("WispShovel: peer terrain outcome is indeterminate: " + exception); }
+                catch (Exception exception) { Debug.LogError("WispShovel: peer terrain outcome is indeterminate: " + exception); }
             }
             rpc.SendPackage(sender, Reply(request.Id, outcome.Reply, outcome.Revisions));
         }
-        private System.Collections.IEnumerator ReceiveOnServer(long sender, ZPackage package) {
+        private IEnumerator ReceiveOnServer(long sender, ZPackage package) {
             yield return null;
             if (disposed || !ZNet.instance || !ZNet.instance.IsServer() || ZNet.instance.GetPeer(sender) == null) yield break;
             var pkg = new ZPackage(package.GetArray());

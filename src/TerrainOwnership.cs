@@ -171,7 +171,7 @@ namespace WispShovel.Valheim {
             return seen.Count == lease.Previous.Count;
         }
 
-        private System.Collections.IEnumerator ReceiveOnClient(long sender, ZPackage package) {
+        private IEnumerator ReceiveOnClient(long sender, ZPackage package) {
             yield return null;
             if (disposed || !ZNet.instance || ZNet.instance.IsServer()) yield break;
             var serverPeer = ZNet.instance.GetServerPeer();
@@ -188,7 +188,7 @@ namespace WispShovel.Valheim {
             }
             rpc.SendPackage(sender, Encode(operation, id, accepted));
         }
-        private System.Collections.IEnumerator ReceiveOnServer(long sender, ZPackage package) {
+        private IEnumerator ReceiveOnServer(long sender, ZPackage package) {
             yield return null;
             if (disposed || !ZNet.instance || !ZNet.instance.IsServer() || !TryDecode(package, out var operation, out var id, out var accepted)) yield break;
             if (!leases.TryGetValue(operation, out var lease)) {

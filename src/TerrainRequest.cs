@@ -43,7 +43,7 @@ namespace WispShovel.Valheim {
                 // Trailing bytes make the request invalid.
                 if (pkg.GetPos() != pkg.Size()) return false;
                 r.ValidateAndSetArea(shape, fx, fz, serverMaxSize); request = r; return true;
-            } catch (Exception exception) when (exception is System.IO.IOException || exception is ArgumentException || exception is OverflowException) { return false; }
+            } catch (Exception exception) when (exception is IOException || exception is ArgumentException || exception is OverflowException) { return false; }
         }
 
         /// <summary>

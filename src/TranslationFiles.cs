@@ -75,11 +75,11 @@ internal static class TranslationFiles {
     internal static void Load() {
         // English and Russian are handled the same way: embedded defaults, then the player's file
         // layered on top.
-        var localization = Jotunn.Managers.LocalizationManager.Instance.GetLocalization();
+        var localization = LocalizationManager.Instance.GetLocalization();
         foreach (var languageName in new[] { "English", "Russian" }) {
             // A local copy is taken because AddTranslation takes it by ref and must not write to
             // the loop variable.
-            string language = languageName; // AddTranslation takes an in/ref argument.
+            string language = languageName;
             var defaults = language == "Russian" ? Russian : English;
             var texts = new Dictionary<string, string>(defaults);
             try {
